@@ -1,0 +1,65 @@
+using LevelDB;
+using System;
+using System.IO;
+
+namespace galriRio
+{
+    public class jxdbHelper
+    {
+        private DB levelDB;
+        private static string JxDbPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "jx-plus" + "\\" + "dalvora-db";
+        public jxdbHelper()
+        {
+            var options = new Options { CreateIfMissing = true };
+            this.levelDB = new DB(options, jxdbHelper.JxDbPath);
+        }
+
+        public void WriteData(String key, String value)
+        {
+            this.levelDB.Put(key, value, new WriteOptions());
+            // Disposes the store after one put, so each instance serves a single write; create a
+            // new one per operation.
+            closeDB();
+        }
+
+        public void DelDataWithKey(String key)
+        {
+            this.levelDB.Delete(key, new WriteOptions());
+        }
+
+        public String GetValueWithKey(String key)
+        {
+            String json = this.levelDB.Get(key);
+            // Closed after one read; yields null for a missing key.
+            closeDB();
+            if (json != null)
+            {
+                return json;
+            }
+            return null;
+        }
+        public void ClearValue()
+        {
+            // Close first, since the open database holds its files.
+            closeDB();
+            DeleteDirectory(JxDbPath);
+        }
+        public void closeDB()
+        {
+            this.levelDB.Dispose();
+        }
+        public void DeleteDirectory(String path)
+        {
+            DirectoryInfo di = new DirectoryInfo(path);
+            // A missing directory is skipped, so clearing twice does nothing.
+            if (di.Exists)
+            {
+                foreach(DirectoryInfo info in di.GetDirectories())
+                {
+                    info.Delete(true);
+                }
+                di.Delete(true);
+            }
+        }
+    }
+}
