@@ -5,7 +5,7 @@ using dalvoraHelperCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace DalvoRaHelperUpdate
+namespace dalvoraHelperCommon
 {
     public class SystemInfo
     {
@@ -55,7 +55,7 @@ namespace DalvoRaHelperUpdate
         public string jxHelperVersion { get; private set; }
         public string UpdateUrl { get; private set; }
         public string UpdateVersion { get; private set; }
-        private int CheckTime { get; set; }
+        public int CheckTime { get; set; }
         private int UpdateTime { get; set; }
         public int Restart { get; set; }
 
@@ -77,6 +77,11 @@ namespace DalvoRaHelperUpdate
         public string UUID { get; private set; }
         public string Resolution { get; private set; }
         public string SystemOperating { get; private set; }
+
+        /// <summary>
+        /// 终端标识：本机保存的设备号
+        /// </summary>
+        public string TerminalId => SettingInfo.Instance.DeviceId;
 
         public int NetStatus { get; set; }
         public Version NetVersion { get; set; }

@@ -1,0 +1,24 @@
+# Sourced by tools/test.sh and tools/run.sh: starts and stops what the programs talk to on this machine.
+#   Xvfb on $DISPLAY (default :99), the backend stand-in on 127.0.0.1:18080 (stubs/backend),
+#   mosquitto on 127.0.0.1:1883.
+export DISPLAY=${DISPLAY:-:99}
+export MONO_IOMAP=all
+SERVICES_RUN=${SERVICES_RUN:-$ROOT/run}
+services_start() {
+  mkdir -p "$SERVICES_RUN"
+  SERVICE_PIDS=""
+  if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1 && [ ! -e "/tmp/.X11-unix/X${DISPLAY#:}" ]; then
+    Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp >/dev/null 2>&1 & SERVICE_PIDS="$SERVICE_PIDS $!"
+  fi
+  if [ -f stubs/backend/backend.py ] && ! (exec 3<>/dev/tcp/127.0.0.1/18080) 2>/dev/null; then
+    python3 stubs/backend/backend.py --port 18080 --dir "$SERVICES_RUN/backend" >"$SERVICES_RUN/backend.log" 2>&1 & SERVICE_PIDS="$SERVICE_PIDS $!"
+  fi
+  if ! (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null; then
+    printf 'listener 1883 127.0.0.1\nallow_anonymous true\n' > "$SERVICES_RUN/mosquitto.conf"
+    mosquitto -c "$SERVICES_RUN/mosquitto.conf" >"$SERVICES_RUN/mosquitto.log" 2>&1 & SERVICE_PIDS="$SERVICE_PIDS $!"
+  fi
+  sleep 1
+}
+services_stop() {
+  for p in $SERVICE_PIDS; do kill "$p" 2>/dev/null; done
+}
