@@ -3,6 +3,7 @@
 #   mosquitto on 127.0.0.1:1883.
 export DISPLAY=${DISPLAY:-:99}
 export MONO_IOMAP=all
+export PATH="$ROOT/stubs/bin:$PATH"
 SERVICES_RUN=${SERVICES_RUN:-$ROOT/run}
 services_start() {
   mkdir -p "$SERVICES_RUN"
