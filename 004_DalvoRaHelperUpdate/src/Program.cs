@@ -1,5 +1,6 @@
 using DalvoRaHelperUpdate;
 using dalvoraHelperCommon;
+using galriRio;
 using System;
 using System.Windows.Forms;
 using System.Diagnostics;

@@ -90,10 +90,10 @@ namespace DalvoRaHelperUpdate
 
         private static bool IsInsideDirectory(string baseDir, string path)
         {
-            string fullBase = Path.GetFullPath(baseDir);
+            string fullBase = Path.GetFullPath(baseDir).Replace('/', '\\');
             if (!fullBase.EndsWith("\\"))
                 fullBase += "\\";
-            string fullPath = Path.GetFullPath(path);
+            string fullPath = Path.GetFullPath(path).Replace('/', '\\');
             if (!fullPath.EndsWith("\\"))
                 fullPath += "\\";
             // Both paths end in "\" so that "d:\abc2\" does not count as inside "d:\abc\".
