@@ -72,6 +72,7 @@ namespace dalvoraHelperCommon
                         if (string.IsNullOrEmpty(_settings.DeviceId))
                         {
                             _settings.DeviceId = InitDeviceId();
+                            sr.Close();
                             InitFile();
                         }
                     }
