@@ -3,4 +3,5 @@
 set -eu
 cd "$(dirname "$0")/.."
 bash tools/prereqs.sh
+bash stubs/native/build.sh out
 dotnet build dalvora.slnx -nologo -v quiet -clp:ErrorsOnly
