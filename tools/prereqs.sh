@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs what the build, the tests and the runs need on a new Debian machine; safe to run twice.
 set -eu
-PKGS="mono-complete xvfb gcc libleveldb1d mosquitto mosquitto-clients libsqlite3-0 python3 xauth iproute2 net-tools"
+PKGS="mono-complete xvfb gcc libleveldb1d mosquitto mosquitto-clients libsqlite3-0 python3 xauth iproute2 net-tools openssl"
 missing=""
 for p in $PKGS; do
   dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"
