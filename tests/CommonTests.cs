@@ -57,9 +57,11 @@ namespace Tests
             settings.ChangeNsrsbh("91110000TEST0001X");
             settings.ChangeNsrsbh("");
             Assert.Equal("91110000TEST0001X", settings.Nsrsbh);
+            string saved = File.ReadAllText(file);
             File.WriteAllText(file, "{}");
             settings.ChangeNsrsbh("91110000TEST0001X");
             Assert.Equal("{}", File.ReadAllText(file));
+            File.WriteAllText(file, saved);
         }
 
         [Fact]
