@@ -1,4 +1,3 @@
-using BrowserOperator;
 using System;
 using System.Collections.Generic;
 using System.IO;

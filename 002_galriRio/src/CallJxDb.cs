@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using WebSocketSharp;
-using ZXT.DAL.IDAL;
 using System;
 using System.Collections.Generic;
 using galriRio;

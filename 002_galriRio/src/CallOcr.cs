@@ -1,4 +1,3 @@
-using Common;
 using ResultModel;
 using SharpConfig;
 using System;

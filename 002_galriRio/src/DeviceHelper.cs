@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
-using static galriRio.ResultModel;
+using ResultModel;
 
 namespace galriRio
 {

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp.Serializers;
 using System;
-using static galriRio.ResultModel;
+using ResultModel;
 
 namespace galriRio
 {

@@ -8,7 +8,7 @@ namespace galriRio
     {
         private DB levelDB;
         private static string JxDbPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "jx-plus" + "\\" + "dalvora-db";
-        public jxdbHelper()
+        private void openDB()
         {
             var options = new Options { CreateIfMissing = true };
             this.levelDB = new DB(options, jxdbHelper.JxDbPath);
@@ -16,19 +16,22 @@ namespace galriRio
 
         public void WriteData(String key, String value)
         {
+            openDB();
             this.levelDB.Put(key, value, new WriteOptions());
-            // Disposes the store after one put, so each instance serves a single write; create a
-            // new one per operation.
+            // Each operation opens and closes the store, so no open store keeps its lock between calls.
             closeDB();
         }
 
         public void DelDataWithKey(String key)
         {
+            openDB();
             this.levelDB.Delete(key, new WriteOptions());
+            closeDB();
         }
 
         public String GetValueWithKey(String key)
         {
+            openDB();
             String json = this.levelDB.Get(key);
             // Closed after one read; yields null for a missing key.
             closeDB();
@@ -40,8 +43,6 @@ namespace galriRio
         }
         public void ClearValue()
         {
-            // Close first, since the open database holds its files.
-            closeDB();
             DeleteDirectory(JxDbPath);
         }
         public void closeDB()
