@@ -253,8 +253,8 @@ static HRESULT SOF_VerifySignedData(Obj *o, WCHAR *cert, WCHAR *data, WCHAR *sig
 /* In the order of the XTXApp declaration. */
 static void *vtbl[] = {
     QueryInterface, AddRef, Release,
-    SetUserConfig, SOF_GetUserList, SOF_Login, SOF_GetRetryCount, SOF_ExportUserCert,
-    SOF_ExportExChangeUserCert, SOF_GetCertInfo, GetDeviceInfo, SOF_SignData, SOF_VerifySignedData,
+    SetUserConfig, SOF_VerifySignedData, SOF_Login, SOF_GetRetryCount, SOF_ExportUserCert,
+    SOF_ExportExChangeUserCert, SOF_GetCertInfo, GetDeviceInfo, SOF_SignData, SOF_GetUserList,
 };
 
 /* {3F367B74-92D9-4C5E-AB93-234F8A91D5E6}, as the GUID's bytes in memory */

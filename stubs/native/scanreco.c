@@ -2,8 +2,8 @@
    folder named by DALVORA_SCAN_DIR (no folder means no scanner): each page is the files sharing one
    name stem (e.g. 01.tif and 01.jpg; one file serves for both), taken in name order. FpScanNewPage
    takes the first page out of the folder into its "scanned" subfolder as ScanTemp.tif, temp1.tif and
-   ScanTempCF.jpg, as the scanner writes them, and returns that `...\ScanTemp.tif` path in szFpImage;
-   status 1 when no page is left. */
+   ScanTempCF.jpg, as the scanner writes them, and returns that `.../ScanTemp.tif` path in szFpImage
+   (with slashes: native GDI+ opens it, which MONO_IOMAP does not reach); status 1 when no page is left. */
 #include <dirent.h>
 #include <strings.h>
 #include <unistd.h>
@@ -86,7 +86,7 @@ int FpScanNewPage(char *lpFpBuffer, void *lpFpExtBuffer, int *isBarCode, int mul
     copy_file(jpg[0] ? jpg : tif, path);
     if (jpg[0]) unlink(jpg);
     if (tif[0]) unlink(tif);
-    snprintf(lpFpBuffer, 258, "%s\\ScanTemp.tif", out);
+    snprintf(lpFpBuffer, 258, "%s/ScanTemp.tif", out);
     return 0;
 }
 
