@@ -26,7 +26,7 @@ namespace galriRio
         UserActionHelper userActionHelper = new UserActionHelper();
         UpdateHelper updateHelper = new UpdateHelper();
         UploadLogHelper uploadLogHelper = new UploadLogHelper();
-        public string jpgfilename = "C:\\FpImage\\NewScan.jpg";
+        public string jpgfilename = Path.GetFullPath("C:\\FpImage\\NewScan.jpg"); // full path: under Mono a relative path with backslashes is never found by File.Exists
         public string Scanuuid = string.Empty;
         public string Scanurl = string.Empty;
         /// <summary>
