@@ -134,6 +134,12 @@ namespace Tests
         public void Dispose()
         {
             foreach (var p in started) { try { p.Kill(); p.WaitForExit(); } catch (Exception) { } }
+            // What the programs started from the copy (Mono names them mono-sgen): found by command line.
+            foreach (var p in Process.GetProcesses())
+            {
+                try { if (File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(Dir)) p.Kill(); }
+                catch (Exception) { }
+            }
             if (settingSaved != null) File.WriteAllText(settingFile, settingSaved);
             try { Directory.Delete(Dir, true); } catch (Exception) { }
         }
@@ -384,9 +390,7 @@ namespace Tests
             Assert.Equal(0, (int)allowed["code"]);
             if (!transportRan && File.Exists(Path.Combine(g.App, "rendaVio.exe")))
             {
-                Process rendaVio = null;
-                GalriRioFixture.WaitFor(() => (rendaVio = transport(g.App + "/rendaVio.exe\0#(91110000ALLOWED01X)#")) != null, "rendaVio");
-                rendaVio.Kill();
+                GalriRioFixture.WaitFor(() => transport(g.App + "/rendaVio.exe\0#(91110000ALLOWED01X)#") != null, "rendaVio");
             }
         }
 
@@ -416,6 +420,35 @@ namespace Tests
             Assert.False(cookies[0].Secure || cookies[0].HttpOnly);
             Assert.True(cookies[1].Secure && cookies[1].HttpOnly);
             Assert.Null(new CookieHelper().GetCookieModelFromString("no pairs here"));
+        }
+    }
+
+    public class GalriRioUpdateTests
+    {
+        [Fact]
+        public void ForceUpdate_DownloadsNewerPackageAndStartsTheUpdater()
+        {
+            using (var g = new GalriRioFixture())
+            {
+                var ms = new MemoryStream();
+                using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(ms))
+                {
+                    zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("pkg/updated.txt"));
+                    zip.Write(Encoding.UTF8.GetBytes("9.9.9.9"), 0, 7);
+                }
+                Directory.CreateDirectory(Path.Combine(g.Dir, "backend", "packages"));
+                File.WriteAllBytes(Path.Combine(g.Dir, "backend", "packages", "9.9.9.9.zip"), ms.ToArray());
+                using (var ws = g.Connect())
+                {
+                    GalriRioFixture.Send(ws, "{\"url\":\"/forceUpdate\",\"uuid\":\"u\"}");
+                    Assert.Equal("成功", (string)JObject.Parse(GalriRioFixture.Receive(ws).Result)["data"]);
+                }
+                // galriRio downloads Update.zip, checks its sha1, starts the updater and exits; the updater installs it.
+                Assert.True(g.Galri.WaitForExit(60000), "galriRio did not exit for the update");
+                GalriRioFixture.WaitFor(() => File.Exists(Path.Combine(g.App, "updated.txt")), "installed package", 60);
+                Assert.Equal("9.9.9.9", File.ReadAllText(Path.Combine(g.App, "updated.txt")));
+                Assert.Contains(g.Records(), r => (string)r["path"] == "/api/dalvora/base/help/userAction" && ((string)r["body"]).Contains("提示升级"));
+            }
         }
     }
 }
