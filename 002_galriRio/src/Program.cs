@@ -36,7 +36,7 @@ namespace galriRio
         /// <summary>
         /// 在13661~13665中第一个空闲端口上启动WebSocket服务，只监听本机
         /// </summary>
-        internal static WebSocketServer StartServer()
+        private static WebSocketServer StartServer()
         {
             int port = new EnvHelper().GetPort();
             WebSocketServer server = new WebSocketServer(IPAddress.Loopback, port);
