@@ -24,8 +24,8 @@ namespace Tests
             string ts = (string)signed["timestamp"];
             Assert.Equal(Md5Upper("timestamp=" + ts + "&a=1&b=2"), (string)signed["sign"]);
             Assert.True(signed.ContainsKey("c"));
-            Assert.Equal(Md5Upper("timestamp=" + (string)JObject.Parse(EnvHelper.getSign(""))["timestamp"]),
-                (string)JObject.Parse(EnvHelper.getSign(""))["sign"]);
+            var empty = JObject.Parse(EnvHelper.getSign(""));
+            Assert.Equal(Md5Upper("timestamp=" + (string)empty["timestamp"]), (string)empty["sign"]);
             Assert.ThrowsAny<ArgumentException>(() => EnvHelper.getSign("{\"timestamp\":\"1\"}"));
         }
 

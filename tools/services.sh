@@ -11,7 +11,9 @@ export DALVORA_CERTINFO=${DALVORA_CERTINFO:-$SERVICES_RUN/certinfo.txt}
 services_start() {
   mkdir -p "$SERVICES_RUN"
   SERVICE_PIDS=""
-  if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1 && [ ! -e "/tmp/.X11-unix/X${DISPLAY#:}" ]; then
+  local n=${DISPLAY#:}
+  if ! kill -0 "$(cat /tmp/.X$n-lock 2>/dev/null)" 2>/dev/null; then
+    rm -f "/tmp/.X$n-lock" "/tmp/.X11-unix/X$n"
     Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp >/dev/null 2>&1 & SERVICE_PIDS="$SERVICE_PIDS $!"
   fi
   if [ -f stubs/backend/backend.py ] && ! (exec 3<>/dev/tcp/127.0.0.1/18080) 2>/dev/null; then
