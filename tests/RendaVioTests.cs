@@ -76,7 +76,7 @@ namespace Tests
             string path = ctx.Request.Url.AbsolutePath;
             Hits.Enqueue(ctx.Request.HttpMethod + " " + path + "|" + ctx.Request.Headers["X-Test"] + "|" + body);
             if (path == "/slow" && Interlocked.Increment(ref _slowCalls) == 1)
-                Thread.Sleep(2500);
+                Thread.Sleep(5000);
             ctx.Response.StatusCode = path == "/echo" ? 201 : 200;
             byte[] answer = Encoding.UTF8.GetBytes("echo:" + body);
             ctx.Response.OutputStream.Write(answer, 0, answer.Length);
@@ -179,7 +179,7 @@ namespace Tests
         public void RetryStrategy_RunsTheActionAgainAfterATimeout()
         {
             string id = NewId();
-            _f.Publish(id, _f.ListenerUrl + "slow", "--strategy retry --timeout 800 --retry-interval 100 --retry-strategy fixed");
+            _f.Publish(id, _f.ListenerUrl + "slow", "--strategy retry --timeout 1500 --retry-interval 100 --retry-strategy fixed");
             JObject[] replies = RendaVioFixture.WaitFor(() => RendaVioFixture.Replies(id).Length >= 2 ? RendaVioFixture.Replies(id) : null, "both runs' replies");
             Thread.Sleep(1000);
             Assert.Equal(2, _f.Hits.Count(h => h.StartsWith("GET /slow|")));
