@@ -10,7 +10,7 @@ DALVORA_CERTINFO (--file), "number=value" lines, read at each request: 71 tax id
   POST /api/clientHello  -> {"code":"0","msg":"","clientHello":"<random, base64>"}
 Usage: certservice.py [--port 28000] [--dir run/certservice] [--file certinfo.txt]"""
 import argparse, base64, json, os, shutil, ssl, subprocess, sys
-from http.server import HTTPServer, BaseHTTPRequestHandler
+from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
 
 ap = argparse.ArgumentParser()
 ap.add_argument("--port", type=int, default=28000)
@@ -59,12 +59,14 @@ class Handler(BaseHTTPRequestHandler):
         else:
             self.send_response(402 if info is None else 404)
             self.send_header("Content-Length", "0")
+            self.send_header("Connection", "close")
             self.end_headers()
             return
         data = json.dumps(out, ensure_ascii=False).encode()
         self.send_response(200)
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(data)))
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(data)
 
@@ -72,9 +74,9 @@ class Handler(BaseHTTPRequestHandler):
         sys.stderr.write("%s\n" % (fmt % a))
 
 
-server = HTTPServer(("127.0.0.1", args.port), Handler)
+server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
 ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 ctx.load_cert_chain(cert, key)
-server.socket = ctx.wrap_socket(server.socket, server_side=True)
+server.socket = ctx.wrap_socket(server.socket, server_side=True, do_handshake_on_connect=False)
 print("certificate service on https://127.0.0.1:%d" % args.port, flush=True)
 server.serve_forever()
