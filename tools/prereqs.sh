@@ -13,3 +13,4 @@ if [ -n "$missing" ]; then
 fi
 # the broker is started by the scripts that need it, not as a system service
 if command -v systemctl >/dev/null 2>&1; then systemctl disable --now mosquitto >/dev/null 2>&1 || true; fi
+[ -x /etc/init.d/mosquitto ] && /etc/init.d/mosquitto stop >/dev/null 2>&1 || true
