@@ -74,7 +74,8 @@ namespace Tests
             listener.Start();
             try
             {
-                Assert.Equal(first + 1, env.GetPort());
+                int next = env.GetPort();   // another program may hold the ports after the first
+                Assert.True(next > first && !env.PortInUse(next));
             }
             finally
             {

@@ -28,7 +28,8 @@ namespace galriRio
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             WebSocketServer server = StartServer();
-            deviceTimer = new System.Threading.Timer(_ => ReadDevice(), null, 0, SystemInfo.Instance.CheckTime > 0 ? SystemInfo.Instance.CheckTime : Timeout.Infinite);
+            deviceTimer = new System.Threading.Timer(_ => ReadDevice(), null, Timeout.Infinite, Timeout.Infinite);
+            deviceTimer.Change(0, Timeout.Infinite);
             Application.Run(new MainForm());
             server.Stop();
         }
@@ -46,6 +47,9 @@ namespace galriRio
             return server;
         }
 
+        /// <summary>
+        /// 读完一次再计时下一次，两次读取不重叠
+        /// </summary>
         private static void ReadDevice()
         {
             try
@@ -55,6 +59,10 @@ namespace galriRio
             catch (Exception ex)
             {
                 LogHelper.ErrorLog("读取税盘异常：", ex);
+            }
+            if (SystemInfo.Instance.CheckTime > 0)
+            {
+                deviceTimer.Change(SystemInfo.Instance.CheckTime, Timeout.Infinite);
             }
         }
     }
