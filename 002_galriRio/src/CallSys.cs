@@ -114,15 +114,7 @@ namespace galriRio
 
         public ResultModel.Result<string> downloadTaskResult(SysData a)
         {
-            try
-            {
-                new DownloadHelper().DownloadFile(a.url, a.path);
-                return new ResultModel.Result<string>(0, a.path, "下载成功");
-            }
-            catch (Exception ex)
-            {
-                return new ResultModel.Result<string>(-1, ex.ToString(), "下载失败");
-            }
+            return new CallDriver().DownloadDriverTask(new DriverData { url = a.url, path = a.path });
         }
     }
 }
