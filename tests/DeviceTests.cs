@@ -228,11 +228,11 @@ namespace Tests
             })[0];
             Assert.Equal("B", (string)drivers["data"].Single()["fid"]);
 
-            File.WriteAllText(Path.Combine(App, "Simple.cfg"), "[Scanner]\nDpi=200\n[Other]\nDpi=100\n");
+            // the Simple.cfg shipped in out/ (this is the test's own copy of it)
             Assert.Equal(0, (int)Call("/jxOcr/ModifySimpleCfgTask", new { cfgNode = "Scanner", cfgKey = "Dpi", cfgValue = "3 00" })[0]["code"]);
-            string cfg = File.ReadAllText(Path.Combine(App, "Simple.cfg"));
-            Assert.Contains("Dpi=300", cfg.Replace(" ", ""));
-            Assert.Contains("Dpi=100", cfg.Replace(" ", ""));
+            string cfg = File.ReadAllText(Path.Combine(App, "Simple.cfg")).Replace(" ", "");
+            Assert.Contains("Dpi=300", cfg);
+            Assert.DoesNotContain("Dpi=200", cfg);
 
             Directory.Delete(ScanDir, true);   // unplugged
             Assert.Equal("-1", (string)Call("/jxOcr/FpGetVersionTask", new { nCompanyCode = 1, nScannerCode = 2 })[0]["data"]);

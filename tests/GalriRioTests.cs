@@ -279,10 +279,10 @@ namespace Tests
         {
             using (var http = new LocalHttp())
             {
-                var post = g.Ask("/electronHttp/post", new { url = http.Url + "echo", config = new { headers = new Dictionary<string, string> { { "X-Req", "1" }, { "Content-Type", "application/json" } } }, data = "{\"a\":1}" });
+                var post = g.Ask("/electronHttp/post", new { url = http.Url + "echo", config = new { headers = new Dictionary<string, string> { { "X-Req", "1" }, { "Content-Type", "application/json" } } }, data = "{\"a\":1,\"s\":\"中\"}" });
                 Assert.Equal(0, (int)post["code"]);
                 Assert.Equal("201", (string)post["data"]["status"]);
-                Assert.Equal("hello POST {\"a\":1}", (string)post["data"]["resData"]);
+                Assert.Equal("hello POST {\"a\":1,\"s\":\"中\"}", (string)post["data"]["resData"]);
                 Assert.Equal("yes", (string)post["data"]["resHeaders"]["X-Test"]);
                 var ret = JObject.Parse((string)post["data"]["data"]);
                 var cookies = ret["cookieObjects"].ToDictionary(c => (string)c["name"]);
@@ -290,7 +290,7 @@ namespace Tests
                 Assert.True((bool)cookies["sid"]["HttpOnly"]);
                 Assert.Equal("Wed, 09 Jun 2027 10:18:14 GMT", (string)cookies["lang"]["expires"]);
                 Assert.True((bool)cookies["lang"]["Secure"]);
-                Assert.Contains("POST /echo X-Req=1 CT=application/json {\"a\":1}", http.Seen);
+                Assert.Contains("POST /echo X-Req=1 CT=application/json {\"a\":1,\"s\":\"中\"}", http.Seen);
 
                 var get = g.Ask("/electronHttp/get", new { url = http.Url + "echo?q=2", config = new { headers = new Dictionary<string, string> { { "X-Req", "2" } } } });
                 Assert.Equal("GetHttp成功", (string)get["msg"]);

@@ -89,7 +89,7 @@ namespace galriRio
                 //设置发送数据
                 if (a.data != null)
                 {
-                    byte[] bytes = Encoding.ASCII.GetBytes(Convert.ToString(a.data));
+                    byte[] bytes = Encoding.UTF8.GetBytes(Convert.ToString(a.data));
                     http_request.ContentLength = bytes.Length;
                     Stream requestStream = http_request.GetRequestStream();
                     requestStream.Write(bytes, 0, bytes.Length);

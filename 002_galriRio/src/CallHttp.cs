@@ -94,7 +94,7 @@ namespace galriRio
 
                 if (a.data != null)
                 {
-                    byte[] requestContent = System.Text.Encoding.ASCII.GetBytes(Convert.ToString(a.data));
+                    byte[] requestContent = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(a.data));
                     hwTargetPath.ContentLength = requestContent.Length;
                    
                     Stream requestStream = hwTargetPath.GetRequestStream();
