@@ -23,7 +23,6 @@ namespace Tests
     /// </summary>
     public class DeviceTests : IDisposable
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
         private static readonly byte[] Red = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
         private static readonly byte[] Blue = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGNgYPgPAAEDAQAIicLsAAAAAElFTkSuQmCC");
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "devtest-" + Guid.NewGuid().ToString("N"));
@@ -59,9 +58,7 @@ namespace Tests
         /// <summary>Starts galriRio from a copy of out/ with the state files of this test, and connects to it.</summary>
         private void Start(int checkTime = 0, string updateUrl = null)
         {
-            Directory.CreateDirectory(App);
-            foreach (string f in Directory.GetFiles(Path.Combine(Root, "out")))
-                File.Copy(f, Path.Combine(App, Path.GetFileName(f)));
+            GalriRioFixture.CopyOut(App);
             var rec = JObject.Parse(File.ReadAllText(Path.Combine(App, "portRecord.json")));
             if (checkTime > 0) rec["CheckTime"] = checkTime;
             if (updateUrl != null) rec["UpdateUrl"] = updateUrl;
@@ -97,18 +94,11 @@ namespace Tests
         /// <summary>Sends {url, uuid, data} as the web page does and reads the given number of replies.</summary>
         private List<JObject> Call(string url, object data, int replies = 1)
         {
-            string msg = JsonConvert.SerializeObject(new { url, uuid = "u-" + url, data });
-            _ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(msg)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            GalriRioFixture.Send(_ws, JsonConvert.SerializeObject(new { url, uuid = "u-" + url, data }));
             var list = new List<JObject>();
-            var buf = new byte[65536];
             using (var cts = new CancellationTokenSource(30000))
                 while (list.Count < replies)
-                {
-                    var ms = new MemoryStream();
-                    WebSocketReceiveResult r;
-                    do { r = _ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token).Result; ms.Write(buf, 0, r.Count); } while (!r.EndOfMessage);
-                    list.Add(JObject.Parse(Encoding.UTF8.GetString(ms.ToArray())));
-                }
+                    list.Add(JObject.Parse(GalriRioFixture.Receive(_ws, cts.Token).Result));
             return list;
         }
 

@@ -42,9 +42,7 @@ namespace Tests
         void Setup()
         {
             settingSaved = File.Exists(settingFile) ? File.ReadAllText(settingFile) : null;
-            Directory.CreateDirectory(App);
-            foreach (string f in Directory.GetFiles(Path.Combine(Root, "out")))
-                File.Copy(f, Path.Combine(App, Path.GetFileName(f)));
+            CopyOut(App);
             Directory.CreateDirectory(Path.Combine(Dir, "backend"));
             File.WriteAllText(Path.Combine(Dir, "backend", "blocklist.txt"), Blocked + "\n");
             BackendPort = FreePort();
@@ -57,6 +55,14 @@ namespace Tests
             Galri = Start($"cd app && HOME='{Dir}/home' XDG_CONFIG_HOME='{Dir}/home/.config' MONO_IOMAP=all exec mono galriRio.exe >../galriRio.log 2>&1");
             WaitFor(() => Galri.HasExited || Connectable(Port), "galriRio");
             Assert.False(Galri.HasExited, "galriRio exited at start (another galriRio running?)");
+        }
+
+        /// <summary>The built program folder out/, copied to <paramref name="to"/>.</summary>
+        public static void CopyOut(string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string f in Directory.GetFiles(Path.Combine(Root, "out")))
+                File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
         }
 
         Process Start(string shell)
@@ -101,14 +107,14 @@ namespace Tests
         public static void Send(ClientWebSocket ws, string text) =>
             ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
-        public static async Task<string> Receive(ClientWebSocket ws)
+        public static async Task<string> Receive(ClientWebSocket ws, CancellationToken token = default)
         {
             var ms = new MemoryStream();
             var buf = new byte[65536];
             WebSocketReceiveResult r;
             do
             {
-                r = await ws.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None);
+                r = await ws.ReceiveAsync(new ArraySegment<byte>(buf), token);
                 ms.Write(buf, 0, r.Count);
             } while (!r.EndOfMessage);
             return Encoding.UTF8.GetString(ms.ToArray());

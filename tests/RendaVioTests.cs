@@ -19,7 +19,6 @@ namespace Tests
     /// </summary>
     public class RendaVioFixture : IDisposable
     {
-        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
         public const string Backend = "http://127.0.0.1:18080/";
         public const string TaxId = "91110000RVTEST01X";
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "rendaVioTest" + Guid.NewGuid().ToString("N"));
@@ -42,9 +41,7 @@ namespace Tests
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
 
-            Directory.CreateDirectory(Dir);
-            foreach (string f in Directory.GetFiles(Path.Combine(Root, "out")))
-                File.Copy(f, Path.Combine(Dir, Path.GetFileName(f)));
+            GalriRioFixture.CopyOut(Dir);
             int before = Records().Count;
             var psi = new ProcessStartInfo("mono", "rendaVio.exe \"#(" + TaxId + ")#\"")
             { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -113,7 +110,7 @@ namespace Tests
         public void Publish(string id, string url, string options = "")
         {
             string args = "tools/send_event.py --terminal " + TerminalId + " --id " + id + " --url " + url + " " + options;
-            var p = Process.Start(new ProcessStartInfo("python3", args) { WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true });
+            var p = Process.Start(new ProcessStartInfo("python3", args) { WorkingDirectory = GalriRioFixture.Root, UseShellExecute = false, RedirectStandardOutput = true });
             p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);

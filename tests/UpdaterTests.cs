@@ -20,7 +20,6 @@ namespace Tests
     /// </summary>
     public class UpdaterTests : IDisposable
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "updtest-" + Guid.NewGuid().ToString("N"));
         private readonly List<Process> _started = new List<Process>();
         private string App => Path.Combine(_dir, "app");
@@ -60,7 +59,7 @@ namespace Tests
         private void CopyApp(string updateUrl)
         {
             Directory.CreateDirectory(App);
-            foreach (string f in Directory.GetFiles(Path.Combine(Root, "out")))
+            foreach (string f in Directory.GetFiles(Path.Combine(GalriRioFixture.Root, "out")))
                 if (!f.EndsWith("galriRio.exe") && !f.EndsWith("rendaVio.exe"))
                     File.Copy(f, Path.Combine(App, Path.GetFileName(f)));
             var rec = JObject.Parse(File.ReadAllText(Path.Combine(App, "portRecord.json")));
@@ -83,7 +82,7 @@ namespace Tests
         private string Backend(string dir)
         {
             int port = FreePort();
-            _started.Add(Process.Start(new ProcessStartInfo("python3", $"\"{Root}/stubs/backend/backend.py\" --port {port} --dir \"{dir}\"")
+            _started.Add(Process.Start(new ProcessStartInfo("python3", $"\"{GalriRioFixture.Root}/stubs/backend/backend.py\" --port {port} --dir \"{dir}\"")
             { UseShellExecute = false }));
             for (int i = 0; i < 100; i++)
             {
