@@ -166,7 +166,7 @@ namespace Tests
         [InlineData("101", "", "", -1)]
         [InlineData("000", "", "\\\\?\\hid#vid_1ea8&pid_0620#1|USB\\VID_10C4&PID_820F", 6)]
         [InlineData("000", "", "\\\\?\\hid#vid_1ea8&pid_0620#1|\\\\?\\hid#vid_1ea8&pid_0620#2", -1)]
-        [InlineData("000", "", "USB\\VID_1EA8&PID_0620", 0)]
+        [InlineData("000", "", "USB\\VID_1EA8&PID_0620", 6)]
         [InlineData("0x1", "", "", 0)]
         public void GetTaxDiskType_FromTheCountDigitsAndProtocolKeys(string count, string sn2, string hids, int type)
         {
@@ -192,6 +192,9 @@ namespace Tests
             Start();
             Assert.Equal("300", (string)Call("/jxOcr/FpGetVersionTask", new { nCompanyCode = 1, nScannerCode = 2 })[0]["data"]);
             Assert.Equal("0", (string)Call("/jxOcr/FpScannerInitializeTask", new { })[0]["data"]);
+            File.WriteAllBytes(Path.Combine(_dir, "fp.png"), Red);
+            Assert.Equal("0", (string)Call("/jxOcr/FpScanImageTask", new { lpszImageFileName = Path.Combine(_dir, "fp.png") })[0]["data"]);
+            Assert.Equal("1", (string)Call("/jxOcr/FpScanImageTask", new { lpszImageFileName = Path.Combine(_dir, "none.png") })[0]["data"]);
 
             File.WriteAllBytes(Path.Combine(ScanDir, "01.tif"), Red);
             File.WriteAllBytes(Path.Combine(ScanDir, "01.jpg"), Red);

@@ -304,6 +304,10 @@ namespace Tests
                 Assert.Equal("hello GET ", (string)get["data"]["resData"]);
                 Assert.Contains(http.Seen, s => s.StartsWith("GET /echo?q=2 X-Req=2 "));
 
+                var del = g.Ask("/electronHttp/delete", new { url = http.Url + "echo", config = new { headers = new Dictionary<string, string> { { "X-Req", "3" }, { "Content-Type", "application/json" } } }, data = "{}" });
+                Assert.Equal("DeleteHttp成功", (string)del["msg"]);
+                Assert.Contains("DELETE /echo X-Req=3 CT=application/json {}", http.Seen);
+
                 // An HTTP error status is still a response: code 0 with the status.
                 var missing = g.Ask("/electronHttp/get", new { url = http.Url + "nothing" });
                 Assert.Equal(0, (int)missing["code"]);
@@ -328,6 +332,17 @@ namespace Tests
         }
 
         [Fact]
+        public void CloseDlfw_EndsEveryProxyProcess()
+        {
+            string exe = Path.Combine(g.Dir, "jxgj_NetProx");
+            File.Copy("/bin/sleep", exe);
+            var procs = new[] { 1, 2 }.Select(_ => Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false })).ToList();
+            var closed = new CallDlfw().closedlfwTask(null);
+            Assert.Equal(0, closed.code);
+            Assert.All(procs, p => Assert.True(p.WaitForExit(5000)));
+        }
+
+        [Fact]
         public void JxDriver_DownloadExeDownloadSelectDelete()
         {
             using (var http = new LocalHttp())
@@ -336,6 +351,9 @@ namespace Tests
                 var dl = g.Ask("/jxDriver/download", new { url = http.Url + "file", path = plain });
                 Assert.Equal(0, (int)dl["code"]);
                 Assert.Equal("driver-bytes", File.ReadAllText(plain));
+                string viaSys = Path.Combine(g.Dir, "sys.bin");
+                Assert.Equal(0, (int)g.Ask("/dalvoraSys/download", new { url = http.Url + "file", path = viaSys })["code"]);
+                Assert.Equal("driver-bytes", File.ReadAllText(viaSys));
 
                 string exe = Path.Combine(g.Dir, "driver.exe");
                 var ask = new { url = http.Url + "slow", path = exe };
@@ -415,17 +433,19 @@ namespace Tests
         }
 
         [Fact]
-        public void CookieHelper_WeekdayCommasFlagsAndEqualsInValue()
+        public void CookieHelper_WeekdayCommasFlagsAttributesAndEqualsInValue()
         {
             var cookies = new CookieHelper().GetCookieModelFromString(
-                "a=1; expires=Thu, 01 Jan 2026 00:00:00 GMT; Path=/x; Domain=.d.cn, b=2; Secure; HttpOnly, c=x=y; path=/");
-            Assert.Equal(new[] { "a", "b" }, cookies.Select(c => c.name));
+                "a=1; expires=Thu, 01 Jan 2026 00:00:00 GMT; Path=/x; Domain=.d.cn, b=2; Secure; HttpOnly, c=x=y; path=/; Max-Age=60; SameSite=Lax");
+            Assert.Equal(new[] { "a=1", "b=2", "c=x=y" }, cookies.Select(c => c.name + "=" + c.value));
             Assert.Equal("Thu, 01 Jan 2026 00:00:00 GMT", cookies[0].expires);
             Assert.Equal("/x", cookies[0].path);
             Assert.Equal(".d.cn", cookies[0].Domain);
             Assert.False(cookies[0].Secure || cookies[0].HttpOnly);
             Assert.True(cookies[1].Secure && cookies[1].HttpOnly);
             Assert.Null(new CookieHelper().GetCookieModelFromString("no pairs here"));
+            // document.cookie: several cookies in one segment
+            Assert.Equal(new[] { "d=1", "e=2" }, new CookieHelper().GetCookieModelFromString("d=1; e=2").Select(c => c.name + "=" + c.value));
         }
     }
 

@@ -202,6 +202,9 @@ namespace galriRio
                 {
                     bunDriver = 0;
                 }
+                key?.Close();
+                key2?.Close();
+                key1?.Close();
               
                 ResultModel.DriverModel model = new ResultModel.DriverModel(driverTaxAdv, driverInvSub, driverTaxAdvHasInstalledVersion,
                     driverInvSubHasInstalledVersion, bunDriver);
@@ -374,7 +377,7 @@ namespace galriRio
                 {
                     return 0;
                 }
-                return devices.Replace("\r\n", "\n").Split('\n').Count(s => s != null && s.Contains("pid_0620"));
+                return devices.Replace("\r\n", "\n").Split('\n').Count(s => s != null && s.IndexOf("pid_0620", StringComparison.OrdinalIgnoreCase) >= 0);
                         
             }
         internal static string GetSKSBSNString(int type)

@@ -141,15 +141,15 @@ namespace galriRio
                 {
                     proItem.Kill();  //强制结束进程
                     proItem.WaitForExit(); //确认进程关闭了才继续执行
-                    // Only the first process is handled before returning. When others remain, the
-                    // killed process's exit code becomes the result code.
+                    // Every process is killed; the result is given once none is left, or after the
+                    // last one when some are still running.
                     if (Process.GetProcessesByName("jxgj_NetProx").Length == 0)
                     {
                         return new Result<string>(0, "", "关闭云代理成功");
                     }
-                    else
+                    else if (i == pro.Length - 1)
                     {
-                        return new Result<string>(proItem.ExitCode, "", "关闭云代理失败");
+                        return new Result<string>(-1, "", "关闭云代理失败");
                     }
                 }
                 catch (Exception ex)
@@ -168,9 +168,9 @@ namespace galriRio
             // A null value becomes an empty string here, not an exception.
             string s = Convert.ToString(value) ?? "";
             // Values with no space, tab, newline, vertical tab or double quote pass through
-            // unquoted. An empty string is also returned as is, so it adds no quoted "" token to
-            // the command line.
-            if (s.Length == 0 || s.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            // unquoted. An empty string becomes "", so it still holds its place among the
+            // positional arguments.
+            if (s.Length > 0 && s.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
             {
                 return s;
             }

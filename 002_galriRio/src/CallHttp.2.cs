@@ -15,7 +15,7 @@ namespace galriRio
         {
             try
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
                 //定义请求包
                 HttpWebRequest http_request = (HttpWebRequest)WebRequest.Create(a.url);
@@ -84,7 +84,7 @@ namespace galriRio
 
                     }
                 }
-                http_request.Headers = headers;
+                http_request.Headers.Add(headers);
 
                 //设置发送数据
                 if (a.data != null)
@@ -148,7 +148,7 @@ namespace galriRio
 
                 ReturnModel json_ok = new ReturnModel
                 {
-                    status = "200",
+                    status = statuscode,
                     data = Newtonsoft.Json.JsonConvert.SerializeObject(new ReturnData
                     {
                         Headers = Newtonsoft.Json.JsonConvert.SerializeObject(responseHeaders),

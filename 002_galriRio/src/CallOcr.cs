@@ -113,16 +113,16 @@ namespace galriRio
         public static extern int FpScannerTerminate(int wAction);
 
         [DllImport("scanreco.dll")]
-        public static extern int FpScanImage(object lpszImageFileName);
+        public static extern int FpScanImage(string lpszImageFileName);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool SetDllDirectory(string lpPathName);//导入dll
         public CallOcr()
         {
             // This must run before the first call into scanreco.dll, because the DLL is resolved
-            // on first use. The relative "ocrdlls" folder is looked up from the process's current
-            // directory.
-            SetDllDirectory("ocrdlls");
+            // on first use. The "ocrdlls" folder is the one in the application folder, whatever
+            // the process's current directory.
+            SetDllDirectory(AppDomain.CurrentDomain.BaseDirectory + "ocrdlls");
         }
         public Result<string> FpGetVersionTask(dynamic input)
         {

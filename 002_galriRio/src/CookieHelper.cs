@@ -63,9 +63,9 @@ namespace galriRio
                         else if (one.Contains('='))
                         {
                             //一对key-value
-                            string[] keyValue = one.Split('=');
-                            // A value that itself holds '=' (such as base64 padding) splits into
-                            // more than two parts and is dropped here.
+                            // Only the first '=' splits, so a value that itself holds '=' (such
+                            // as base64 padding) stays whole.
+                            string[] keyValue = one.Split(new[] { '=' }, 2);
                             if (keyValue.Length == 2)
                             {
                                 //对key进行判断，判断是不是一些特殊的字符
@@ -83,9 +83,15 @@ namespace galriRio
                                 {
                                     oneCookie.Domain = keyValue[1];
                                 }
-                                else if(string.IsNullOrEmpty(keyValue[0])==false)
+                                else if (key != "MAX-AGE" && key != "SAMESITE" && string.IsNullOrEmpty(keyValue[0]) == false)
                                 {
                                     //对一个空的节点进行过滤
+                                    //Max-Age、SameSite是属性；document.cookie的一段可含多个cookie，已有名字时另起一个
+                                    if (string.IsNullOrEmpty(oneCookie.name) == false)
+                                    {
+                                        ret.Add(oneCookie);
+                                        oneCookie = new BgBrowserRetCookieModelEx();
+                                    }
                                     oneCookie.name = keyValue[0];
                                     oneCookie.value = keyValue[1];
                                 }

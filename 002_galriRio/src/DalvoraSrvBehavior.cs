@@ -276,10 +276,18 @@ namespace galriRio
                             SendMessage(FindWindow(null, "dalvoraHelper"), 0x4C21, 0, 0);
                             if (File.Exists(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "NewScan.txt"))
                             {
-                                //如果图片文件存的话删除
-                                if (File.Exists(jpgfilename))
+                                try
                                 {
-                                    File.Delete(jpgfilename);
+                                    //如果图片文件存的话删除
+                                    if (File.Exists(jpgfilename))
+                                    {
+                                        File.Delete(jpgfilename);
+                                    }
+                                }
+                                catch (Exception)
+                                {
+                                    _semaphore.Release();//并发锁释放
+                                    throw;
                                 }
                                 var args = JsonConvert.DeserializeObject<OcrParas>(msg);
                                 Scanuuid = args.uuid;
@@ -691,7 +699,7 @@ namespace galriRio
                             SendMes(JsonConvert.SerializeObject(result), "Info");
                             break;
                         }
-                    case "dalvoraSys/download":
+                    case "/dalvoraSys/download":
                         {
                             CallSys callSys = new CallSys();
                             SysParas _paras = JsonConvert.DeserializeObject<SysParas>(msg);
@@ -810,11 +818,22 @@ namespace galriRio
             OcrParas _paras;
             CallOcr callOcr = new CallOcr();
             _paras = JsonConvert.DeserializeObject<OcrParas>(e.Argument.ToString());
-            ResultModel.Result<List<string>> result = callOcr.FpScanNewPageTask(_paras.data);
-            result.uuid = _paras.uuid;
-            result.url = _paras.url;
-            SendMessage(FindWindow(null, "dalvoraHelper"), 0x4C22, 0, 0);    //等待后台返回数据
-            e.Result = result;
+            try
+            {
+                ResultModel.Result<List<string>> result = callOcr.FpScanNewPageTask(_paras.data);
+                result.uuid = _paras.uuid;
+                result.url = _paras.url;
+                SendMessage(FindWindow(null, "dalvoraHelper"), 0x4C22, 0, 0);    //等待后台返回数据
+                e.Result = result;
+            }
+            catch (Exception ex)
+            {
+                LogHelper.ErrorLog("扫描仪组件异常", ex);
+                ResultModel.Result<List<string>> result = new Result<List<string>>(-1, null, "助手调用扫描仪组件异常");
+                result.uuid = _paras.uuid;
+                result.url = _paras.url;
+                e.Result = result;
+            }
         }
 
         protected void doFpScanNewPage2(object sender, DoWorkEventArgs e)
@@ -897,6 +916,7 @@ namespace galriRio
                 else
                 {
                     session?.Close();
+                    SendError("扫描发票时出现异常", Scanuuid, Scanurl);
                 }
             }
             catch (COMException cex)
@@ -1034,7 +1054,9 @@ namespace galriRio
                             eps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionLZW);
                         }
                         ImageCodecInfo ici = GetEncoder(ImageFormat.Jpeg);
-                        img = ReduceDpi(img, 200);
+                        Image original = img;
+                        img = ReduceDpi(original, 200);
+                        original.Dispose();
                         img.Save(ms, ici, eps);
                         //jpg文件
                         using (var fs = new FileStream(jpgfilename, FileMode.Create))
@@ -1044,6 +1066,7 @@ namespace galriRio
                         }
                         img.Dispose();
                     }
+                    stream.Dispose();
                     if (File.Exists(jpgfilename))
                     {
                         string base64str = Convert.ToBase64String(File.ReadAllBytes(jpgfilename));
@@ -1057,7 +1080,7 @@ namespace galriRio
         {
             _semaphore.Release();
             var s = (TwainSession)sender;
-            var Srceen = s.FirstOrDefault();
+            var Srceen = s.CurrentSource;
             Srceen.Close();
             s.Close();
             ResultModel.Result<string> result = new ResultModel.Result<string>(0, string.Empty, "扫描完成");

@@ -179,9 +179,9 @@ namespace galriRio
         /// </summary>
         private void ModifiedJsonAndInfo(string TaxpayerId, string OrgName, string TaxNo, int isDriverInstalled)
         {
-            // Shared state is updated only when the taxpayer ID changes, so a new driver state
-            // alone, with the same ID, is not recorded.
-            if (TaxpayerId != SystemInfo.Instance.TaxpayerId)
+            // Shared state is updated when the taxpayer ID or the driver state changes, so a new
+            // driver state with the same ID (e.g. several disks while none was read) is recorded.
+            if (TaxpayerId != SystemInfo.Instance.TaxpayerId || isDriverInstalled != SystemInfo.Instance.DriverInstalled)
             {
                 SystemInfo.Instance.TaxpayerId = TaxpayerId;
                 SystemInfo.Instance.OrgName = OrgName;

@@ -63,6 +63,9 @@ namespace NTwain
 
         public bool IsDsmOpen { get; private set; }
 
+        /// <summary>The source opened last, until it is closed.</summary>
+        public DataSource CurrentSource { get; internal set; }
+
         public ReturnCode Open()
         {
             string dir = Environment.GetEnvironmentVariable("DALVORA_TWAIN_DIR");
@@ -113,6 +116,7 @@ namespace NTwain
         {
             if (!Directory.Exists(dir)) return ReturnCode.Failure;
             open = true;
+            session.CurrentSource = this;
             return ReturnCode.Success;
         }
 
@@ -126,6 +130,7 @@ namespace NTwain
         public ReturnCode Close()
         {
             open = false;
+            session.CurrentSource = null;
             return ReturnCode.Success;
         }
     }

@@ -4,6 +4,7 @@
    takes the first page out of the folder into its "scanned" subfolder as ScanTemp.tif, temp1.tif and
    ScanTempCF.jpg, as the scanner writes them, and returns that `.../ScanTemp.tif` path in szFpImage
    (with slashes: native GDI+ opens it, which MONO_IOMAP does not reach); status 1 when no page is left. */
+#include <ctype.h>
 #include <dirent.h>
 #include <strings.h>
 #include <unistd.h>
@@ -90,8 +91,16 @@ int FpScanNewPage(char *lpFpBuffer, void *lpFpExtBuffer, int *isBarCode, int mul
     return 0;
 }
 
-/* The caller passes a managed object, which Mono cannot marshal: this entry is never reached there. */
-int FpScanImage(void *lpszImageFileName)
+/* Reads the invoice image file the caller names (a Windows path: drive letter dropped, backslashes as
+   slashes): 0 when it can be read, 1 when not. */
+int FpScanImage(const char *lpszImageFileName)
 {
-    return -1;
+    char path[4096], *p;
+    FILE *f;
+    if (!lpszImageFileName) return 1;
+    snprintf(path, sizeof path, "%s", isalpha((unsigned char)lpszImageFileName[0]) && lpszImageFileName[1] == ':' ? lpszImageFileName + 2 : lpszImageFileName);
+    for (p = path; *p; p++) if (*p == '\\') *p = '/';
+    if (!(f = fopen(path, "rb"))) return 1;
+    fclose(f);
+    return 0;
 }
