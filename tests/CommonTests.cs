@@ -27,6 +27,12 @@ namespace Tests
             var empty = JObject.Parse(EnvHelper.getSign(""));
             Assert.Equal(Md5Upper("timestamp=" + (string)empty["timestamp"]), (string)empty["sign"]);
             Assert.ThrowsAny<ArgumentException>(() => EnvHelper.getSign("{\"timestamp\":\"1\"}"));
+
+            // A system whose decimal separator is a comma still signs whole milliseconds.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Assert.Matches("^[0-9]+$", (string)JObject.Parse(EnvHelper.getSign(""))["timestamp"]); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]
@@ -61,7 +67,20 @@ namespace Tests
             File.WriteAllText(file, "{}");
             settings.ChangeNsrsbh("91110000TEST0001X");
             Assert.Equal("{}", File.ReadAllText(file));
-            File.WriteAllText(file, saved);
+
+            // A file without a device id gets one, saved, on first use (a new AppDomain is a first use).
+            AppDomain fresh = AppDomain.CreateDomain("fresh", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                fresh.DoCallBack(() => AppDomain.CurrentDomain.SetData("id", SettingInfo.Instance.DeviceId));
+                Assert.Matches("^[0-9a-f]{32}$", (string)fresh.GetData("id"));
+                Assert.Equal((string)fresh.GetData("id"), (string)JObject.Parse(File.ReadAllText(file))["DeviceId"]);
+            }
+            finally
+            {
+                AppDomain.Unload(fresh);
+                File.WriteAllText(file, saved);
+            }
         }
 
         [Fact]

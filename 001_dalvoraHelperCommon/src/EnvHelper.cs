@@ -165,15 +165,15 @@ namespace dalvoraHelperCommon
                 using (StreamReader sr = new StreamReader(proc.StandardOutput.BaseStream, Encoding.Default))
                 {
                     //延时等待 结果
-                    Thread.Sleep(100);
-                    // The child gets about 100 ms. If it is still running, it is killed, and only
-                    // what it wrote before then is read.
-                    if (!proc.HasExited)
+                    Task<string> output = sr.ReadToEndAsync();
+                    // The child gets up to 10 s to write all its output. If it is still writing
+                    // then, it is killed, and only what it wrote before then is read.
+                    if (!output.Wait(10000))
                     {
                         proc.Kill();
                     }
 
-                    string txt = sr.ReadToEnd();
+                    string txt = output.Result;
                     sr.Close();
                     if (recordLog)
                     {
@@ -230,8 +230,8 @@ namespace dalvoraHelperCommon
         {
             // Milliseconds since the Unix epoch in UTC.
             TimeSpan ts = DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1);
-            // The fraction is dropped, e.g. 1234.5 gives "1234".
-            return ts.TotalMilliseconds.ToString().Split('.')[0];
+            // The fraction is dropped, e.g. 1234.5 gives "1234", whatever the system's decimal separator.
+            return ts.TotalMilliseconds.ToString(System.Globalization.CultureInfo.InvariantCulture).Split('.')[0];
         }
 
         /// <summary>

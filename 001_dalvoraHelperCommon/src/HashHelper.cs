@@ -42,7 +42,10 @@ namespace dalvoraHelperCommon
             }
 
             // E.g. an MD5 gives 16 bytes, which become 32 hex characters.
-            return System.BitConverter.ToString(hashAlgorithm.ComputeHash(bytes)).Replace("-", string.Empty);
+            using (hashAlgorithm)
+            {
+                return System.BitConverter.ToString(hashAlgorithm.ComputeHash(bytes)).Replace("-", string.Empty);
+            }
 
         }
     }
