@@ -63,7 +63,7 @@ namespace Tests
             {
                 HttpListenerContext ctx;
                 try { ctx = _listener.GetContext(); } catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Answer(ctx));
+                ThreadPool.QueueUserWorkItem(_ => { try { Answer(ctx); } catch (Exception) { } });   // also after the listener closed
             }
         }
 
@@ -72,8 +72,8 @@ namespace Tests
             string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
             string path = ctx.Request.Url.AbsolutePath;
             Hits.Enqueue(ctx.Request.HttpMethod + " " + path + "|" + ctx.Request.Headers["X-Test"] + "|" + body);
-            if (path == "/slow" && Interlocked.Increment(ref _slowCalls) == 1)
-                Thread.Sleep(5000);
+            if (path == "/slow" && Interlocked.Increment(ref _slowCalls) == 1 || path.StartsWith("/always-slow"))
+                Thread.Sleep(path == "/slow" ? 5000 : 3000);
             ctx.Response.StatusCode = path == "/echo" ? 201 : 200;
             byte[] answer = Encoding.UTF8.GetBytes("echo:" + body);
             ctx.Response.OutputStream.Write(answer, 0, answer.Length);
@@ -173,14 +173,21 @@ namespace Tests
         }
 
         [Fact]
-        public void RetryStrategy_RunsTheActionAgainAfterATimeout()
+        public void RetryStrategy_RunsTheActionAgainAfterATimeoutUpToTheRetryLimit()
         {
             string id = NewId();
-            _f.Publish(id, _f.ListenerUrl + "slow", "--strategy retry --timeout 1500 --retry-interval 100 --retry-strategy fixed");
+            _f.Publish(id, _f.ListenerUrl + "slow", "--strategy retry --retry 1 --timeout 1500 --retry-interval 100 --retry-strategy fixed");
             JObject[] replies = RendaVioFixture.WaitFor(() => RendaVioFixture.Replies(id).Length >= 2 ? RendaVioFixture.Replies(id) : null, "both runs' replies");
             Thread.Sleep(1000);
             Assert.Equal(2, _f.Hits.Count(h => h.StartsWith("GET /slow|")));
             Assert.All(replies, r => Assert.Equal(200, (int)r["status"]));
+
+            // Every run times out: one retry, then no more.
+            string always = NewId();
+            _f.Publish(always, _f.ListenerUrl + "always-slow/" + always, "--strategy retry --retry 1 --timeout 300 --retry-interval 100 --retry-strategy fixed");
+            RendaVioFixture.WaitFor(() => RendaVioFixture.Replies(always).Length >= 2 ? "" : null, "both runs' replies");
+            Thread.Sleep(2000);
+            Assert.Equal(2, _f.Hits.Count(h => h.StartsWith("GET /always-slow/" + always + "|")));
         }
     }
 }

@@ -14,6 +14,7 @@ p.add_argument("--body")
 p.add_argument("--gzip", action="store_true", help="gzip the content (contentType GzipJson)")
 p.add_argument("--timeout", type=int, default=30000, help="ms")
 p.add_argument("--strategy", choices=["stopreturn", "retry", "never"], default="stopreturn")
+p.add_argument("--retry", type=int, default=0, help="retries after a timeout (strategy retry)")
 p.add_argument("--retry-interval", type=int, default=1000, help="ms")
 p.add_argument("--retry-strategy", choices=["decay", "fixed"], default="decay")
 p.add_argument("--terminal", help="TerminalId (default: DeviceId in setting.json)")
@@ -49,7 +50,7 @@ if a.gzip:
     content = gzip.compress(content)
 message = (field(1, a.id) + field(3, content) + field(4, 1 if a.gzip else 0) + field(5, int(time.time() * 1000))
            + field(8, a.timeout) + field(9, ["stopreturn", "retry", "never"].index(a.strategy))
-           + field(11, a.retry_interval) + field(12, ["decay", "fixed"].index(a.retry_strategy)))
+           + field(10, a.retry) + field(11, a.retry_interval) + field(12, ["decay", "fixed"].index(a.retry_strategy)))
 
 terminal = a.terminal
 if not terminal:

@@ -72,7 +72,14 @@ namespace rendaVio
                         var msg = GetEventMessage(bytes);
                         ExecuteProcess(msg, () =>
                         {
-                            methodInfo.Invoke(eventProcess, new object[] { sessionId, eventName, msg });
+                            try
+                            {
+                                methodInfo.Invoke(eventProcess, new object[] { sessionId, eventName, msg });
+                            }
+                            catch (Exception ex)
+                            {
+                                LogHelper.ErrorLog("事件处理异常：" + msg.Id, ex.GetOriginalException());
+                            }
                         });
                     });
                 }
@@ -258,7 +265,7 @@ namespace rendaVio
                         {
                             retryCount++;
                         }
-                    } while (success is false);
+                    } while (success is false && retryCount <= eventMessage.timeoutRetry);
                     break;
                 // 永不过期
                 case TimeoutStrategy.NeverTimeout:

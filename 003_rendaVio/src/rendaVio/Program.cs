@@ -56,9 +56,8 @@ namespace rendaVio
 
             foreach (Process process in Process.GetProcessesByName(cur.ProcessName))
             {
-                // Both sides of the path check describe this process, so any other process with
-                // the same name counts once they match.
-                if (process.Id != cur.Id && Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == cur.MainModule.FileName)
+                // Another process with the same name counts only when it runs from this program's file.
+                if (process.Id != cur.Id && Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == process.MainModule.FileName)
                 {
                     return process;
                 }
