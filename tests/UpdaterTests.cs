@@ -115,6 +115,29 @@ namespace Tests
         }
 
         [Fact]
+        public void Install_AFailedExtractionOrCopyIsNotReportedInstalled()
+        {
+            CopyApp("http://127.0.0.1:1/");
+            string rec = Path.Combine(App, "portRecord.json"), update = Path.Combine(App, "Update.zip");
+
+            // An archive cut short after its first entry: nothing of it is installed.
+            byte[] zip = Zip("pkg/changed.txt", "new", "pkg/big.txt", string.Concat(Enumerable.Range(0, 4000).Select(_ => Guid.NewGuid().ToString())));
+            File.WriteAllBytes(update, zip.Take(zip.Length / 2).ToArray());
+            Assert.Equal(0, RunUpdater("1.0.0.0 0"));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(App, "changed.txt")));
+            Assert.True(File.Exists(update));
+            Assert.Equal("0.9.0.0", (string)JObject.Parse(File.ReadAllText(rec))["UpdateVersion"]);
+
+            // A package folder where the app folder holds a file of that name: the copy fails, the update is kept.
+            Directory.Delete(Path.Combine(App, "UnZipTmp"), true);
+            File.WriteAllText(Path.Combine(App, "sub"), "a file");
+            File.WriteAllBytes(update, Zip("pkg/sub/b.txt", "b"));
+            Assert.Equal(0, RunUpdater("1.0.0.0 0"));
+            Assert.True(File.Exists(update));
+            Assert.Equal("0.9.0.0", (string)JObject.Parse(File.ReadAllText(rec))["UpdateVersion"]);
+        }
+
+        [Fact]
         public void Unzip_CreatesDirectoryEntriesAndSkipsEntriesLeavingTheTarget()
         {
             string target = Path.Combine(_dir, "t");

@@ -78,7 +78,7 @@ namespace DalvoRaHelperUpdate
                     catch (Exception ex)
                     {
                         LogHelper.ErrorLog("结束galriRio进程失败：", ex);
-                        pro.WaitForExit();
+                        pro.WaitForExit(10000);
                     }
                 }
 
@@ -94,7 +94,7 @@ namespace DalvoRaHelperUpdate
                     catch (Exception ex)
                     {
                         LogHelper.ErrorLog("结束rendaVio进程失败：", ex);
-                        pro.WaitForExit();
+                        pro.WaitForExit(10000);
                     }
                 }
 
@@ -306,10 +306,11 @@ namespace DalvoRaHelperUpdate
         {
             try
             {
-                var file = File.OpenText(RecordPath);
-                var o = (JObject)JToken.ReadFrom(new JsonTextReader(file));
-                editReg = (int)o["EditReg"];
-                file.Close();
+                using (var file = File.OpenText(RecordPath))
+                {
+                    var o = (JObject)JToken.ReadFrom(new JsonTextReader(file));
+                    editReg = (int)o["EditReg"];
+                }
             }
             catch (Exception ex)
             {
@@ -325,10 +326,11 @@ namespace DalvoRaHelperUpdate
             string version;
             try
             {
-                var file = File.OpenText(RecordPath);
-                var o = (JObject)JToken.ReadFrom(new JsonTextReader(file));
-                version = (string)o["Version"];
-                file.Close();
+                using (var file = File.OpenText(RecordPath))
+                {
+                    var o = (JObject)JToken.ReadFrom(new JsonTextReader(file));
+                    version = (string)o["Version"];
+                }
             }
             catch (Exception ex)
             {

@@ -163,7 +163,7 @@ namespace DalvoRaHelperUpdate
                 {
                     //确保例程从EXE文件运行
                     if (Assembly.GetExecutingAssembly().Location.Replace("/", "\\")
-                    == current.MainModule.FileName)
+                    == process.MainModule.FileName)
                     {
                         //返回另一个例程实例
                         return process;

@@ -82,8 +82,10 @@ namespace DalvoRaHelperUpdate
             }
             catch (Exception ex)
             {
-                // An exception stops the extraction, and files already written stay in place.
+                // An exception stops the extraction; it is logged and passed on, so the caller does not
+                // install a partly extracted update.
                 LogHelper.ErrorLog("Unzip失败：", ex);
+                throw;
             }
 
         }
@@ -123,6 +125,7 @@ namespace DalvoRaHelperUpdate
             catch (Exception ex)
             {
                 LogHelper.ErrorLog("Setup失败：", ex);
+                throw;
             }
         }
 
@@ -168,9 +171,10 @@ namespace DalvoRaHelperUpdate
             }
             catch (Exception ex)
             {
-                // A failure stops this folder level only, and the caller goes on with its
-                // remaining entries.
+                // A failure stops the copy; it is logged and passed on, so the update is not
+                // reported as installed.
                 LogHelper.ErrorLog("CopyDirectory失败：", ex);
+                throw;
             }
 
         }
