@@ -72,8 +72,10 @@ namespace Tests
             string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
             string path = ctx.Request.Url.AbsolutePath;
             Hits.Enqueue(ctx.Request.HttpMethod + " " + path + "|" + ctx.Request.Headers["X-Test"] + "|" + body);
-            if (path == "/slow" && Interlocked.Increment(ref _slowCalls) == 1 || path.StartsWith("/always-slow"))
-                Thread.Sleep(path == "/slow" ? 5000 : 3000);
+            if (path.StartsWith("/always-slow"))
+                Thread.Sleep(3000);
+            else if (path == "/slow" && Interlocked.Increment(ref _slowCalls) == 1)
+                Thread.Sleep(5000);
             ctx.Response.StatusCode = path == "/echo" ? 201 : 200;
             byte[] answer = Encoding.UTF8.GetBytes("echo:" + body);
             ctx.Response.OutputStream.Write(answer, 0, answer.Length);
