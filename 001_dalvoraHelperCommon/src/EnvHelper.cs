@@ -9,7 +9,6 @@ using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Web.Script.Serialization;
