@@ -131,8 +131,8 @@ namespace galriRio {
         {
             try
             {
-                var certiId = GetCertID();
-                if (string.IsNullOrEmpty(certiId)) return "请插入CA证书" + CallCA.Splitchar + 402;
+                var certId = GetCertID();
+                if (string.IsNullOrEmpty(certId)) return "请插入CA证书" + CallCA.Splitchar + 402;
                 string strCertList = this._xtxApp.SOF_GetUserList();
                 if (!string.IsNullOrEmpty(strCertList) && strCertList != "")
                 {

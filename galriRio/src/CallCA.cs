@@ -17,17 +17,15 @@ namespace galriRio
         {
             try
             {
-                CAHelper _caHelper = new CAHelper();
-                string caIfo = _caHelper.GetCertInfo();
-                if (caIfo.StartsWith(Splitchar.ToString()))
+                CAHelper caHelper = new CAHelper();
+                string caInfo = caHelper.GetCertInfo();
+                if (caInfo.StartsWith(Splitchar.ToString()))
                 {
-                    var ss = caIfo.TrimStart(Splitchar);
-
-                    return new ResultModel.Result<string>(0, ss, "");
+                    return new ResultModel.Result<string>(0, caInfo.TrimStart(Splitchar), "");
                 }
                 else
                 {
-                    var result = caIfo.Split(Splitchar);
+                    var result = caInfo.Split(Splitchar);
                     return new ResultModel.Result<string>(int.Parse(result[1]), null, result[0]);
                 }
             }
@@ -56,14 +54,14 @@ namespace galriRio
                 if (string.IsNullOrEmpty(certId))
                     return new ResultModel.Result<string>(402, "", "请插入CA证书");
                 //校验证书密码
-                bool signValue = this.GetCAHelper.VerifyUserPIN(certId, caPassWord);
-                if (!signValue)
+                bool pinVerified = this.GetCAHelper.VerifyUserPIN(certId, caPassWord);
+                if (!pinVerified)
                 {
-                    int num = this.GetCAHelper.GetUserPINRetryCount(certId);
-                    if (num < 3)
-                        return new ResultModel.Result<string>(403, "", "校验证书密码失败!您还有" + num.ToString() + "次机会重试!证书密码验证剩余0次时，证书将会锁死且只能到税务大厅解锁，请谨慎输入！");
+                    int retryCount = this.GetCAHelper.GetUserPINRetryCount(certId);
+                    if (retryCount < 3)
+                        return new ResultModel.Result<string>(403, "", "校验证书密码失败!您还有" + retryCount.ToString() + "次机会重试!证书密码验证剩余0次时，证书将会锁死且只能到税务大厅解锁，请谨慎输入！");
                     else
-                        return new ResultModel.Result<string>(403, "", "校验证书密码失败!您还有" + num.ToString() + "次机会重试!");
+                        return new ResultModel.Result<string>(403, "", "校验证书密码失败!您还有" + retryCount.ToString() + "次机会重试!");
                 }
                 //导出用户签名证书
                 string userCertBase64Str = this.GetCAHelper.ExportUserSignCert(certId);

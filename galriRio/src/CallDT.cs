@@ -174,14 +174,14 @@ namespace galriRio
 
 
                 string driverInvSubHasInstalledVersion;
-                var keyString2 = (Environment.Is64BitOperatingSystem
+                var watchDataKeyString = (Environment.Is64BitOperatingSystem
                     ? @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{35B56177-72D0-4939-8842-5CEC331DFB32}"
                     : @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{35B56177-72D0-4939-8842-5CEC331DFB32}");
-                var key2 = Registry.LocalMachine.OpenSubKey(keyString2, false);
-                if (key2 != null)
+                var watchDataKey = Registry.LocalMachine.OpenSubKey(watchDataKeyString, false);
+                if (watchDataKey != null)
                 {
-                    if (key2.GetValue("DisplayName").ToString().Contains("握奇UKey用户工具"))//握奇UKey用户工具
-                        driverInvSubHasInstalledVersion = key2.GetValue("DisplayVersion").ToString();//版本号
+                    if (watchDataKey.GetValue("DisplayName").ToString().Contains("握奇UKey用户工具"))//握奇UKey用户工具
+                        driverInvSubHasInstalledVersion = watchDataKey.GetValue("DisplayVersion").ToString();//版本号
                     else
                         driverInvSubHasInstalledVersion = "0";
                 }
@@ -190,11 +190,11 @@ namespace galriRio
                     driverInvSubHasInstalledVersion = "0";
                 }
              
-                var keyString1 = (Environment.Is64BitOperatingSystem
+                var bunDriverKeyString = (Environment.Is64BitOperatingSystem
                     ? @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{4A4CA7ED-3ECD-4267-9922-BAC9B40447BB}_is1"
                     : @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{4A4CA7ED-3ECD-4267-9922-BAC9B40447BB}_is1");
-                var key1 = Registry.LocalMachine.OpenSubKey(keyString1);
-                if (key1 != null)
+                var bunDriverKey = Registry.LocalMachine.OpenSubKey(bunDriverKeyString);
+                if (bunDriverKey != null)
                 {
                     bunDriver = 1;
                 }
@@ -203,8 +203,8 @@ namespace galriRio
                     bunDriver = 0;
                 }
                 key?.Close();
-                key2?.Close();
-                key1?.Close();
+                watchDataKey?.Close();
+                bunDriverKey?.Close();
               
                 ResultModel.DriverModel model = new ResultModel.DriverModel(driverTaxAdv, driverInvSub, driverTaxAdvHasInstalledVersion,
                     driverInvSubHasInstalledVersion, bunDriver);
@@ -309,12 +309,12 @@ namespace galriRio
             {
                 //0 未插盘 1 单个认证开票盘 2 单个认证盘和协议UKey的情况 3 单个报税盘 4 单个认证盘和协议UKey的情况 6 单个协议UKey的情况 -
                 //1 多个税控盘（个数大于1）或有协议UKey插入
-                var cardarry = GetSKey2Count();
-                if (cardarry == 0) //没插盘或数组为空
+                var ukeyCount = GetProtocolUKeyCount();
+                if (ukeyCount == 0) //没插盘或数组为空
                 {
                     return taxType = 0;
                 }
-                if (cardarry == 1)
+                if (ukeyCount == 1)
                 {
                     return taxType = 6;
                 }
@@ -364,7 +364,7 @@ namespace galriRio
         /// 协议UKey个数
         /// </summary>
         /// <returns></returns>
-        static int GetSKey2Count()
+        static int GetProtocolUKeyCount()
         {
            var devices= GetHIDDevicesString();
             //        每行返回结果如下：

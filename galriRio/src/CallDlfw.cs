@@ -17,13 +17,13 @@ namespace galriRio
         public Result<string> opendlfwTask(dynamic aa)
         {
             // BaseDirectory ends with a separator, so the relative part is appended without one.
-            string dlfwmpath= AppDomain.CurrentDomain.BaseDirectory + @"dlfw\ClientNetworkAgent.exe";
-            if (File.Exists(dlfwmpath))
+            string dlfwPath= AppDomain.CurrentDomain.BaseDirectory + @"dlfw\ClientNetworkAgent.exe";
+            if (File.Exists(dlfwPath))
             {
                 try
                 {
                     Process p = new Process();
-                    p.StartInfo.FileName = dlfwmpath;
+                    p.StartInfo.FileName = dlfwPath;
                     p.StartInfo.Arguments = "-client -loader -xysbh " + QuoteArgument(aa.nsrsbh) + " " + QuoteArgument(aa.areaCode) + " " + QuoteArgument(aa.sysName);//客户端方式启动、以子进程方式启动、协议识别号、区域号、系统名
                     // The launch is not waited on, so success means only that the process started.
                     // Running instances are not ended first.
@@ -49,11 +49,11 @@ namespace galriRio
         /// <returns></returns>
         public Result<string> restartdlfwTask(dynamic aa)
         {
-            string dlfwmpath = AppDomain.CurrentDomain.BaseDirectory + @"dlfw\ClientNetworkAgent.exe";
+            string dlfwPath = AppDomain.CurrentDomain.BaseDirectory + @"dlfw\ClientNetworkAgent.exe";
             int code = 0;
             string data = "";
             string msg = "";
-            if (File.Exists(dlfwmpath))
+            if (File.Exists(dlfwPath))
             {
                 Process[] pro = Process.GetProcessesByName("jxgj_NetProx");
                 if (pro.Length >= 1)
@@ -75,7 +75,7 @@ namespace galriRio
                                 try
                                 {
                                     Process p = new Process();
-                                    p.StartInfo.FileName = dlfwmpath;
+                                    p.StartInfo.FileName = dlfwPath;
                                     p.StartInfo.Arguments = "-client -loader -xysbh " + QuoteArgument(aa.nsrsbh) + " " + QuoteArgument(aa.areaCode) + " " + QuoteArgument(aa.sysName);//客户端方式启动、以子进程方式启动、协议识别号、区域号、系统名
                                     p.Start();
                                     code = 0;
@@ -103,7 +103,7 @@ namespace galriRio
                     try
                     {
                         Process p = new Process();
-                        p.StartInfo.FileName = dlfwmpath;
+                        p.StartInfo.FileName = dlfwPath;
                         p.StartInfo.Arguments = "-client -loader -xysbh " + QuoteArgument(aa.nsrsbh) + " " + QuoteArgument(aa.areaCode) + " " + QuoteArgument(aa.sysName);//客户端方式启动、以子进程方式启动、协议识别号、区域号、系统名
                         p.Start();
                         code = 0;

@@ -158,8 +158,7 @@ namespace galriRio
                         statuscode = statuscode
                     })
                 };
-                ResultModel.Result<ReturnModel> ret_ok = new ResultModel.Result<ReturnModel>(0, json_ok, "DeleteHttp成功");
-                return ret_ok;
+                return new ResultModel.Result<ReturnModel>(0, json_ok, "DeleteHttp成功");
             }
             catch (Exception e)
             {
@@ -168,8 +167,7 @@ namespace galriRio
                     status = "400",
                     data = e
                 };
-                ResultModel.Result<ReturnModel> ret_fail = new ResultModel.Result<ReturnModel>(-1, json, "DeleteHttp异常");
-                return ret_fail;
+                return new ResultModel.Result<ReturnModel>(-1, json, "DeleteHttp异常");
             }
         }
     }

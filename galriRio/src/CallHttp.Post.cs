@@ -17,10 +17,10 @@ namespace galriRio
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
 
-                HttpWebRequest hwTargetPath = (HttpWebRequest)HttpWebRequest.Create(a.url);//目标
+                HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(a.url);//目标
 
-                hwTargetPath.Method = "POST";
-                hwTargetPath.AllowAutoRedirect = false;
+                request.Method = "POST";
+                request.AllowAutoRedirect = false;
 
                 if (a.config != null)
                 {
@@ -34,101 +34,100 @@ namespace galriRio
                         {
                             case "Accept":
                                 //获取或设置HTTP的Accept标头值
-                                hwTargetPath.Accept = val;
+                                request.Accept = val;
                                 continue;
                             case "Expect":
                                 //Expect属性一旦被调用后，HTTP1.1将默认开启HttpWebRequest的Expect100-continue阻碍因子，该阻碍因子会发送一个预HTTP请求确定主机是否支持文件请求描述语义。客户端通常要与指定了用Expect头指定的语义的服务通信。
-                                hwTargetPath.Expect = val;
+                                request.Expect = val;
                                 continue;
                             case "Connection":
                                 //Connection为keep-alive时添加Keep-Alive头
                                 if (val == "keep-alive")
                                 {
-                                    hwTargetPath.Headers.Add(HttpRequestHeader.KeepAlive, "TRUE");
+                                    request.Headers.Add(HttpRequestHeader.KeepAlive, "TRUE");
                                 }
                                 continue;
                             case "User-Agent":
                                 //获得或设置HTTP协议中User-Agent的值,这个值包括了浏览器的类型，操作系统的类型及版本等信息。
-                                hwTargetPath.UserAgent = val;
+                                request.UserAgent = val;
                                 continue;
                             case "Date":
                                 //时间，支持DateTime对象,如果有需要需要转换为DateTime类型
-                                hwTargetPath.Date = DateTime.Parse(val);
+                                request.Date = DateTime.Parse(val);
                                 continue;
                             case "Host":
                                 //设置Host的值
-                                hwTargetPath.Host = val;
+                                request.Host = val;
                                 continue;
                             case "If-Modified-Since":
                                 //DateTime类型,如果有需要需要转换为DateTime类型
-                                hwTargetPath.IfModifiedSince = DateTime.Parse(val);
+                                request.IfModifiedSince = DateTime.Parse(val);
                                 continue;
                             case "Transfer-Encoding":
                                 //获取或设置Transfer-encoding HTTP头的值
-                                hwTargetPath.TransferEncoding = val;
+                                request.TransferEncoding = val;
                                 continue;
                             case "Content-Length":
                                 //传送内容长度, HTTP1.1中使用, 这个属性基本是不需要手工设置的
-                                hwTargetPath.ContentLength = Convert.ToInt64(val);
+                                request.ContentLength = Convert.ToInt64(val);
                                 continue;
                             case "Content-Type":
                                 //请求的Internet媒体类型
-                                hwTargetPath.ContentType = val;
+                                request.ContentType = val;
                                 continue;
                             case "Range":
                                 continue;
                             case "Referer":
                                 //请求的来源地址,比如:关注栏目携带的页面地址
-                                hwTargetPath.Referer = val;
+                                request.Referer = val;
                                 continue;
                             case "Accept-Encoding":
-                                if (Convert.ToString(val).Contains("gzip"))
+                                if (val.Contains("gzip"))
                                 {
-                                    hwTargetPath.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+                                    request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                                 }
                                 continue;
                         }
-                        hwTargetPath.Headers.Add(m.Name.ToString(), val);
+                        request.Headers.Add(m.Name.ToString(), val);
                     }
                 }
 
                 if (a.data != null)
                 {
                     byte[] requestContent = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(a.data));
-                    hwTargetPath.ContentLength = requestContent.Length;
+                    request.ContentLength = requestContent.Length;
                    
-                    Stream requestStream = hwTargetPath.GetRequestStream();
+                    Stream requestStream = request.GetRequestStream();
                     requestStream.Write(requestContent, 0, requestContent.Length);
                     requestStream.Close();
                 }
                 else
                 {
-                    hwTargetPath.ContentLength = 0;
+                    request.ContentLength = 0;
                 }
                 //连接并获取响应
-                HttpWebResponse hwc = null;
+                HttpWebResponse response = null;
                 try
                 {
                     // 发送请求并获取响应
-                    hwc = (HttpWebResponse)hwTargetPath.GetResponse();
+                    response = (HttpWebResponse)request.GetResponse();
                 }
                 catch (WebException wex)
                 {
-                    hwc = (HttpWebResponse)wex.Response;
+                    response = (HttpWebResponse)wex.Response;
                 }
                 //获取响应Header
                 Dictionary<string, string> dicHeaders = new Dictionary<string, string>();
-                for (int i = 0; i < hwc.Headers.Count; i++)
+                for (int i = 0; i < response.Headers.Count; i++)
                 {
-                    string sKey = hwc.Headers.GetKey(i);
-                    string sValues = hwc.Headers.Get(i);
+                    string sKey = response.Headers.GetKey(i);
+                    string sValues = response.Headers.Get(i);
                     dicHeaders.Add(sKey, sValues);
                 }
                 //获取cookies
-                string sCookie = hwc.Headers.Get("Set-Cookie");
+                string sCookie = response.Headers.Get("Set-Cookie");
                 //获取状态
-                int nstatecode = (int)hwc.StatusCode;
-                string statecode = nstatecode.ToString();
+                string statecode = ((int)response.StatusCode).ToString();
   
                 List<BgBrowserRetCookieModelEx> rcookies = new List<BgBrowserRetCookieModelEx>();
                 //HTTP请求返回的Cookie
@@ -139,28 +138,27 @@ namespace galriRio
                 }
                 string strData = string.Empty;
                 Stream stream;
-                switch (hwc.ContentEncoding.ToUpperInvariant())
+                switch (response.ContentEncoding.ToUpperInvariant())
                 {
                     case "GZIP":
-                        stream = new System.IO.Compression.GZipStream(hwc.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress);
+                        stream = new System.IO.Compression.GZipStream(response.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress);
                         break;
                     case "DEFLATE":
-                        stream = new System.IO.Compression.DeflateStream(hwc.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress);
+                        stream = new System.IO.Compression.DeflateStream(response.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress);
                         break;
                     default:
-                        stream = hwc.GetResponseStream();
+                        stream = response.GetResponseStream();
                         break;
                 }
                 using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
                 {
                     strData = reader.ReadToEnd();
                 }
-                string hearder = JsonConvert.SerializeObject(hwc.Headers).ToString();
                 //获取包装返回头到返回结果中
                 Dictionary<string, string> resHeaders = new Dictionary<string, string>();
-                foreach (string key in hwc.Headers.Keys)
+                foreach (string key in response.Headers.Keys)
                 {
-                    resHeaders.Add(key, hwc.Headers[key]);
+                    resHeaders.Add(key, response.Headers[key]);
                 }
                 var rstData = new ReturnModel
                 {
@@ -169,9 +167,7 @@ namespace galriRio
                     resData = strData,
                     data = JsonConvert.SerializeObject(new ReturnData { Headers = JsonConvert.SerializeObject(dicHeaders), cookies = sCookie, cookieObjects = rcookies, result = strData, statuscode = statecode })
                 };
-                var resultInfo = new ResultModel.Result<ReturnModel>(0, rstData, "PostHttp成功");
-
-                return resultInfo;
+                return new ResultModel.Result<ReturnModel>(0, rstData, "PostHttp成功");
             }
             catch (Exception ex)
             {
@@ -180,8 +176,7 @@ namespace galriRio
                     status = "400",
                     data = ex.ToString()
                 };
-                var resultInfo = new ResultModel.Result<ReturnModel>(-1, rstData, "PostHttp异常");
-                return resultInfo;
+                return new ResultModel.Result<ReturnModel>(-1, rstData, "PostHttp异常");
             }
         }
     }

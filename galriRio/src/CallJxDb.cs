@@ -24,7 +24,7 @@ namespace galriRio
             {
                 // A missing key member on the dynamic argument throws at run time and is reported
                 // as code -1.
-                string value = jxdbHelper.GetValueWithKey((a.key));
+                string value = jxdbHelper.GetValueWithKey(a.key);
                 return new ResultModel.Result<string>(0, value, "获取value成功");
             }
             catch (Exception ex)
@@ -43,7 +43,7 @@ namespace galriRio
         {
             try
             {
-                jxdbHelper.WriteData((a.key), (a.value));
+                jxdbHelper.WriteData(a.key, a.value);
                 return new ResultModel.Result<string>(0, "", "设置value成功");
             }
             catch (Exception ex)
@@ -60,7 +60,7 @@ namespace galriRio
         {
             try
             {
-                jxdbHelper.DelDataWithKey((a.key));
+                jxdbHelper.DelDataWithKey(a.key);
                 return new ResultModel.Result<string>(0, "", "删除value成功");
             }
             catch (Exception ex)

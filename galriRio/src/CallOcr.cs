@@ -314,13 +314,13 @@ namespace galriRio
             try
             {
                 List<ScannerModel> scannerList = new List<ScannerModel>();
-                foreach(dynamic dynamic in input.ScannerDriver)
+                foreach(dynamic driver in input.ScannerDriver)
                 {
                     // The hard-coded Windows folder, windir and SYSTEMROOT are all tried, so one
                     // twain_32 hit in any of them is enough.
                     string windir = Environment.GetEnvironmentVariable("windir");//C:\\Windows
                     string systemroot = Environment.GetEnvironmentVariable("SYSTEMROOT");//C:\\Windows
-                    string fconfigfiles = dynamic.fconfigfile;
+                    string fconfigfiles = driver.fconfigfile;
                     string[] splitStr = { ";" };
 
                     // fconfigfile holds ';'-separated file names. Empty pieces only test the
@@ -332,7 +332,7 @@ namespace galriRio
                         if (System.IO.File.Exists("C:\\Windows\\twain_32\\" + s) || System.IO.File.Exists(windir + "\\twain_32\\" + s) || System.IO.File.Exists(systemroot + "\\twain_32\\" + s))
                         {
                             
-                            ScannerModel scanner = new ScannerModel { nCompanyCode = dynamic.nCompanyCode, nScannerCode = dynamic.nScannerCode, fid = dynamic.fid, fname = dynamic.fname, fmode=dynamic.fmode, fconfigfile=dynamic.fconfigfile, fscanmode=dynamic.fscanmode };
+                            ScannerModel scanner = new ScannerModel { nCompanyCode = driver.nCompanyCode, nScannerCode = driver.nScannerCode, fid = driver.fid, fname = driver.fname, fmode=driver.fmode, fconfigfile=driver.fconfigfile, fscanmode=driver.fscanmode };
                             scannerList.Add(scanner);
                             // The break keeps a driver from being added twice when several of its
                             // files exist.

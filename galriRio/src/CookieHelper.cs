@@ -30,14 +30,14 @@ namespace galriRio
             {
                 //处理cookie的时候，每个cookie之间有一个分割，分割用的是一个逗号，
                 //-对于日期里面的逗号，会导致cookie被分割错误，因此，需要先将日期里面的逗号进行替换
-                string newList = strCookies.Replace("\r", "").Replace("\n", "");
+                string cookieText = strCookies.Replace("\r", "").Replace("\n", "");
                 // Cookies are split on commas below, so the comma after a weekday in an expiry
                 // date is first swapped for a marker character. For example, "expires=Wed, 09 Jun"
                 // becomes "expires=Wed▓ 09 Jun", so it stays inside one cookie.
-                newList = ChangeCookieWeek(newList, true);
+                cookieText = ChangeCookieWeek(cookieText, true);
 
                 //先分解各个cookie
-                string[] lists = newList.Split(',');
+                string[] lists = cookieText.Split(',');
 
                 //对每个cookie进行遍历
                 foreach (string v in lists)
@@ -77,7 +77,7 @@ namespace galriRio
                                 else if (key == "EXPIRES")
                                 {
                                     //星期有一些特殊的，需要进行替换
-                                    oneCookie.expires = newList = ChangeCookieWeek(keyValue[1], false);
+                                    oneCookie.expires = ChangeCookieWeek(keyValue[1], false);
                                 }
                                 else if (key == "DOMAIN")
                                 {

@@ -96,11 +96,11 @@ namespace galriRio
                             ResultModel.Result<string> result = new ResultModel.Result<string>(0, "成功", "");
                             SendMes(JsonConvert.SerializeObject(result), "Info");
 
-                            var condition = updateHelper.updateReturnData();
-                            if (!string.IsNullOrEmpty(condition.data.url))
+                            var updateInfo = updateHelper.updateReturnData();
+                            if (!string.IsNullOrEmpty(updateInfo.data.url))
                             {
-                                string url = condition.data.url.ToString();
-                                string targetVersion = condition.data.targetVersion.ToString();
+                                string url = updateInfo.data.url.ToString();
+                                string targetVersion = updateInfo.data.targetVersion.ToString();
                                 userActionHelper.UpdateUserActionNew("中兴通简税助手", "升级简税助手", SystemInfo.Instance.jxHelperVersion, "提示升级", "");
                                 if (targetVersion == "1.0.3.0")
                                 {
@@ -715,15 +715,15 @@ namespace galriRio
                     #region 代理通道
                     case "/dlfw/open":
                         {
-                            var paras2 = JsonConvert.DeserializeObject<DlfwParas>(msg);
+                            var _paras = JsonConvert.DeserializeObject<DlfwParas>(msg);
                             // 记录税号
-                            SettingInfo.Instance.ChangeNsrsbh(paras2.data.nsrsbh);
+                            SettingInfo.Instance.ChangeNsrsbh(_paras.data.nsrsbh);
                             ResultModel.Result<string> result;
-                            if (CheckStartProxy(paras2.data.nsrsbh) == 0)
+                            if (CheckStartProxy(_paras.data.nsrsbh) == 0)
                             {
                                 //调用新服务
                                 TransportHelper transportHelper = new TransportHelper();
-                                result = transportHelper.Start(paras2.data.nsrsbh);                                
+                                result = transportHelper.Start(_paras.data.nsrsbh);                                
                             }
                             else
                             {
@@ -736,15 +736,15 @@ namespace galriRio
                         }
                     case "/dlfw/restart":
                         {
-                            var paras2 = JsonConvert.DeserializeObject<DlfwParas>(msg);
+                            var _paras = JsonConvert.DeserializeObject<DlfwParas>(msg);
                             // 记录税号
-                            SettingInfo.Instance.ChangeNsrsbh(paras2.data.nsrsbh);
+                            SettingInfo.Instance.ChangeNsrsbh(_paras.data.nsrsbh);
                             ResultModel.Result<string> result;
-                            if (CheckStartProxy(paras2.data.nsrsbh) == 0)
+                            if (CheckStartProxy(_paras.data.nsrsbh) == 0)
                             {
                                 //调用新服务
                                 TransportHelper transportHelper = new TransportHelper();
-                                result = transportHelper.Start(paras2.data.nsrsbh);
+                                result = transportHelper.Start(_paras.data.nsrsbh);
                             }
                             else
                             {
@@ -878,24 +878,24 @@ namespace galriRio
                     {
                         LogHelper.WriteLog("item.ProductFamily:" + item.ProductFamily);
                     }
-                    var Srceen = session.FirstOrDefault();
+                    var source = session.FirstOrDefault();
                     foreach (DataSource item in session)
                     {
                         if (item.ProductFamily == "Scan Manager")
                         {
-                            Srceen = item;
+                            source = item;
                             break;
                         }
                     }
 
                     try
                     {
-                        if (Srceen.Open() == ReturnCode.Success)
+                        if (source.Open() == ReturnCode.Success)
                         {
-                            if (Srceen.Enable(SourceEnableMode.NoUI, false, IntPtr.Zero) != ReturnCode.Success)
+                            if (source.Enable(SourceEnableMode.NoUI, false, IntPtr.Zero) != ReturnCode.Success)
                             {
                                 SendError("扫描异常", Scanuuid, Scanurl);
-                                Srceen?.Close();
+                                source?.Close();
                                 session?.Close();
                             }
                         }
@@ -909,7 +909,7 @@ namespace galriRio
                     {
                         LogHelper.ErrorLog("扫描发票时出现异常：", ex);
                         SendError("扫描发票时出现异常", Scanuuid, Scanurl);
-                        Srceen?.Close();
+                        source?.Close();
                         session?.Close();
                     }
                 }
@@ -976,11 +976,7 @@ namespace galriRio
                 CheckStartProxyCount = CheckStartProxyCount + 1;
                 if (CheckStartProxyCount == 1 || CheckStartProxyCount % 5 == 0)
                 {
-                    var par = new
-                    {
-                        nsrsbh = nsrsbh
-                    };
-                    string val = JsonConvert.SerializeObject(par);
+                    string val = JsonConvert.SerializeObject(new { nsrsbh });
                     string ret = HttpHelper.Post(SystemInfo.Instance.UpdateUrl + "api/dalvora/base/helper/getAgentByNsrsbh", val, false);
                     if (!string.IsNullOrEmpty(ret) && ret != "网络连接异常")
                     {
@@ -1080,8 +1076,8 @@ namespace galriRio
         {
             _semaphore.Release();
             var s = (TwainSession)sender;
-            var Srceen = s.CurrentSource;
-            Srceen.Close();
+            var source = s.CurrentSource;
+            source.Close();
             s.Close();
             ResultModel.Result<string> result = new ResultModel.Result<string>(0, string.Empty, "扫描完成");
             result.fragment = 0;

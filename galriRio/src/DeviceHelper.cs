@@ -133,15 +133,15 @@ namespace galriRio
                             }
                             else
                             {
-                                string Clinettaxpayer_id = clientCodeHelper.GetClientCodeCertInfo(71, false);
-                                string Clinetorgname = clientCodeHelper.GetClientCodeCertInfo(27, false);
-                                string Clinettaxno = clientCodeHelper.GetClientCodeCertInfo(70, false);
+                                string clientTaxpayerId = clientCodeHelper.GetClientCodeCertInfo(71, false);
+                                string clientOrgName = clientCodeHelper.GetClientCodeCertInfo(27, false);
+                                string clientTaxNo = clientCodeHelper.GetClientCodeCertInfo(70, false);
 
-                                TaxpayerId = string.IsNullOrEmpty(Clinettaxpayer_id) ? String.Empty : Clinettaxpayer_id;
-                                OrgName = string.IsNullOrEmpty(Clinetorgname) ? String.Empty : Clinetorgname;
+                                TaxpayerId = string.IsNullOrEmpty(clientTaxpayerId) ? String.Empty : clientTaxpayerId;
+                                OrgName = string.IsNullOrEmpty(clientOrgName) ? String.Empty : clientOrgName;
                                 // A null or empty reply becomes String.Empty, so the later Length
                                 // check and the cleanup of the number do not act on null.
-                                TaxNo = string.IsNullOrEmpty(Clinettaxno) ? String.Empty :Clinettaxno.Length >= 2 ? Clinettaxno.Substring(2).Replace("-", "") : Clinettaxno;
+                                TaxNo = string.IsNullOrEmpty(clientTaxNo) ? String.Empty :clientTaxNo.Length >= 2 ? clientTaxNo.Substring(2).Replace("-", "") : clientTaxNo;
                             }
 
                             // Keeps only the last 12 characters, e.g. a 15-character number loses

@@ -21,7 +21,6 @@ namespace galriRio
             try
             {
                 string url = "https://127.0.0.1:28000/api/getVersion";
-                string timestamp = dalvoraHelperCommon.EnvHelper.GetTimestamp();
                 string body = dalvoraHelperCommon.EnvHelper.getSign("{\"crosFlag\":\"0\"}");
                 string result = HttpHelper.Post(url, body, true);
                 // These two strings are failure markers returned in place of a JSON body, so they
@@ -47,14 +46,13 @@ namespace galriRio
             try
             {
                 string url = "https://127.0.0.1:28000/api/readCertInfo";
-                string timestamp = dalvoraHelperCommon.EnvHelper.GetTimestamp();
-                string body = "{\"certInfoNo\":\"" + certInfoNo.ToString() + "\",\"dwProvType\":\"" + 1.ToString() + "\"}";
+                string body = "{\"certInfoNo\":\"" + certInfoNo.ToString() + "\",\"dwProvType\":\"1\"}";
                 // A UKey read sends provider type 2050 and a named container instead of provider
                 // type 1.
                 if (isUkey)
                 {
                     string containerKeyId = "//SM2/SM2CONTAINER0002";
-                     body = "{\"certInfoNo\":\"" + certInfoNo.ToString() + "\",\"dwProvType\":\"" + 2050.ToString() + "\",\"strContainer\":\""+containerKeyId+"\"}";
+                     body = "{\"certInfoNo\":\"" + certInfoNo.ToString() + "\",\"dwProvType\":\"2050\",\"strContainer\":\""+containerKeyId+"\"}";
                 }
 
                 string result = HttpHelper.Post(url, body, true);
@@ -78,14 +76,13 @@ namespace galriRio
             try
             {
                 string url = "https://127.0.0.1:28000/api/clientHello";
-                string timestamp = dalvoraHelperCommon.EnvHelper.GetTimestamp();
-                string body = "{\"authType\":\"" + 0.ToString() + "\",\"dwProvType\":\"" + 1.ToString() + "\"}";
+                string body = "{\"authType\":\"0\",\"dwProvType\":\"1\"}";
                 // The UKey body replaces authType with certInfoNo and adds the container, matching
                 // the shape of the certificate-info request.
                 if (isUkey)
                 {
                     string containerKeyId = "//SM2/SM2CONTAINER0002";
-                    body = "{\"certInfoNo\":\"" + 0.ToString() + "\",\"dwProvType\":\"" + 2050.ToString() + "\",\"strContainer\":\"" + containerKeyId + "\"}";
+                    body = "{\"certInfoNo\":\"0\",\"dwProvType\":\"2050\",\"strContainer\":\"" + containerKeyId + "\"}";
                 }
 
                 string result = HttpHelper.Post(url, body, true);

@@ -35,11 +35,7 @@ namespace galriRio
             String json = this.levelDB.Get(key);
             // Closed after one read; yields null for a missing key.
             closeDB();
-            if (json != null)
-            {
-                return json;
-            }
-            return null;
+            return json;
         }
         public void ClearValue()
         {
