@@ -41,13 +41,13 @@ namespace dalvoraHelperCommon
             });
             // Ten random characters make every call return a different id, so the id is only
             // stable when stored, as SettingInfo does.
-            var EXTTask = Guid.NewGuid().ToString().Substring(0, 10);
+            var randomPart = Guid.NewGuid().ToString().Substring(0, 10);
             // A null part from the lookups adds nothing to the concatenation, so a missing value
             // gives a shorter input, not an exception.
             Task.WaitAll(CPUIDTask, UUIDTask, IPTask);
             // HashData returns uppercase hex; the id is the 32 lowercase hex characters of the
             // MD5.
-            return HashHelper.HashData(Encoding.UTF8.GetBytes(CPUIDTask.Result + UUIDTask.Result + IPTask.Result + EXTTask), "md5").ToLower();
+            return HashHelper.HashData(Encoding.UTF8.GetBytes(CPUIDTask.Result + UUIDTask.Result + IPTask.Result + randomPart), "md5").ToLower();
         }
 
         /// <summary>
@@ -257,9 +257,7 @@ namespace dalvoraHelperCommon
                     // JSON.
                     if (kv.Value != null)
                     {
-                        string key = kv.Key;
-                        string valeu = kv.Value.ToString();
-                        md5ParamStr = md5ParamStr + key + "=" + valeu + "&";
+                        md5ParamStr = md5ParamStr + kv.Key + "=" + kv.Value.ToString() + "&";
                     }
                 }
             }
@@ -304,7 +302,7 @@ namespace dalvoraHelperCommon
         /// </summary>
         public int GetPort()
         {
-            bool flag = false;
+            bool found = false;
             int PORT_FROM = 13661;
             do
             {
@@ -318,9 +316,9 @@ namespace dalvoraHelperCommon
                 }
                 else
                 {
-                    flag = true;
+                    found = true;
                 }
-            } while (flag == false);
+            } while (found == false);
 
             return PORT_FROM;
         }
@@ -464,10 +462,9 @@ namespace dalvoraHelperCommon
                     MemSize = 0;
                 }
 
-                var phy = MemSize;
                 // Integer division truncates to whole GiB before conversion, e.g. 7516192768 bytes
                 // gives 7GB and anything under 1 GiB gives 0GB.
-                var numGb = Convert.ToDouble(phy / 1024 / 1024 / 1024);
+                var numGb = Convert.ToDouble(MemSize / 1024 / 1024 / 1024);
 
                 return numGb.ToString() + "GB";
             }
@@ -521,10 +518,9 @@ namespace dalvoraHelperCommon
                         results.Add(itemList.Last());
                     }
                 }
-                var st = results.ToArray();
                 // Addresses keep ipconfig's dash form and are joined with ":"; empty when no
                 // adapter matched.
-                return string.Join(":", st);
+                return string.Join(":", results);
             }
             catch (Exception ex)
             {
