@@ -76,8 +76,7 @@ namespace rendaVio
         {
             try
             {
-                var i = Convert.ToInt32(str, 16);
-                return i;
+                return Convert.ToInt32(str, 16);
             }
             catch (Exception ex)
             {

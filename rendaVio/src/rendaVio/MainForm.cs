@@ -32,16 +32,16 @@ namespace rendaVio
                 COPYDATASTRUCT cDS = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
 
                 //真正传递过来的字符串
-                string intPrt = cDS.lpData;
-                dalvoraHelperCommon.LogHelper.WriteLog(intPrt + ":" + cDS.lpData.Length);
+                string copyData = cDS.lpData;
+                dalvoraHelperCommon.LogHelper.WriteLog(copyData + ":" + cDS.lpData.Length);
 
                 // Only text wrapped as #(...)# switches the account. Anything else is just logged.
-                if (intPrt.StartsWith("#(") && intPrt.EndsWith(")#"))
+                if (copyData.StartsWith("#(") && copyData.EndsWith(")#"))
                 {
                     // Trimming works per character, so "#(#12)#" becomes "12".
-                    intPrt = intPrt.TrimStart("#(".ToCharArray()).TrimEnd(")#".ToCharArray());
-                    dalvoraHelperCommon.LogHelper.WriteLog("切换税号：" + intPrt);
-                    TransportCenter.Instance.ClientRegister(intPrt);
+                    copyData = copyData.TrimStart("#(".ToCharArray()).TrimEnd(")#".ToCharArray());
+                    dalvoraHelperCommon.LogHelper.WriteLog("切换税号：" + copyData);
+                    TransportCenter.Instance.ClientRegister(copyData);
                 }
             }else
             {

@@ -63,7 +63,6 @@ namespace rendaVio
             {
                 var eventProcess = Activator.CreateInstance(type);
                 var methodInfo = type.GetMethod("Process");
-                var members = type.GetMembers();
                 var attrs = type.GetCustomAttributes().Cast<TransportEventAttribute>();
                 foreach (var attr in attrs)
                 {
@@ -227,7 +226,7 @@ namespace rendaVio
         /// </summary>
         private async void ExecuteProcess(EventMessage eventMessage, Action action)
         {
-            int outH = 90000;
+            int neverTimeout = 90000;
             if (!_runningEventMessageIds.TryAdd(eventMessage.Id, DateTime.Now))
             {
                 return;
@@ -270,7 +269,7 @@ namespace rendaVio
                 // 永不过期
                 case TimeoutStrategy.NeverTimeout:
                 default:
-                    await Task.Run(action).TryWithTimeoutAfter(TimeSpan.FromMilliseconds(outH));
+                    await Task.Run(action).TryWithTimeoutAfter(TimeSpan.FromMilliseconds(neverTimeout));
                     break;
             }
         }
