@@ -67,8 +67,8 @@ namespace DalvoRaHelperUpdate
             try
             {
                 //关闭简税助手主进程
-                var formPors = Process.GetProcessesByName("galriRio");
-                foreach (var pro in formPors)
+                var helperProcesses = Process.GetProcessesByName("galriRio");
+                foreach (var pro in helperProcesses)
                 {
                     try
                     {
@@ -83,8 +83,8 @@ namespace DalvoRaHelperUpdate
                 }
 
                 //关闭通讯件进程
-                var transportPors = Process.GetProcessesByName("rendaVio");
-                foreach (var pro in transportPors)
+                var transportProcesses = Process.GetProcessesByName("rendaVio");
+                foreach (var pro in transportProcesses)
                 {
                     try
                     {
@@ -136,10 +136,10 @@ namespace DalvoRaHelperUpdate
                         run("sc delete jxhelper");
                         LogHelper.WriteLog("卸载Service服务");
 
-                        var forms = AppDomain.CurrentDomain.BaseDirectory + "galriRio.exe";
-                        if (forms.IndexOf(" ") >= 0)
+                        var helperExe = AppDomain.CurrentDomain.BaseDirectory + "galriRio.exe";
+                        if (helperExe.IndexOf(" ") >= 0)
                         {
-                            forms = "\"" + forms + "\"";
+                            helperExe = "\"" + helperExe + "\"";
                         }
 
                         isSys64 = (Environment.Is64BitOperatingSystem == true) ? @"WOW6432Node\" : "";
@@ -164,11 +164,11 @@ namespace DalvoRaHelperUpdate
                         //添加ClassesRoot
                         run(@"reg add HKEY_CLASSES_ROOT\JxHelper /ve /d ""URL: JxHelper Protocol Handler"" /f");
                         run(@"reg add HKEY_CLASSES_ROOT\JxHelper /v ""URL Protocol"" /f");
-                        run(@"reg add HKEY_CLASSES_ROOT\JxHelper\DefaultIcon /ve /d " + forms + @" /f");
+                        run(@"reg add HKEY_CLASSES_ROOT\JxHelper\DefaultIcon /ve /d " + helperExe + @" /f");
 
-                        var path = "\"\\\"" + AppDomain.CurrentDomain.BaseDirectory + "galriRio.exe" + "\\\" \"\"%1\"\"\"";
-                        LogHelper.WriteLog("command:" + path);
-                        run(@"reg add HKEY_CLASSES_ROOT\JxHelper\shell\open\command /ve /d " + path + " /f");
+                        var command = "\"\\\"" + AppDomain.CurrentDomain.BaseDirectory + "galriRio.exe" + "\\\" \"\"%1\"\"\"";
+                        LogHelper.WriteLog("command:" + command);
+                        run(@"reg add HKEY_CLASSES_ROOT\JxHelper\shell\open\command /ve /d " + command + " /f");
 
                         LogHelper.WriteLog("添加ClassesRoot成功");
 
@@ -372,13 +372,13 @@ namespace DalvoRaHelperUpdate
             }
         }
 
-        private static ReaderWriterLockSlim LogWriteLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
+        private static ReaderWriterLockSlim RecordWriteLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
         private void CorrectUpdateVersion()
         {
             try
             {
                 //写文件多线程排他锁开启
-                LogWriteLock.EnterWriteLock();
+                RecordWriteLock.EnterWriteLock();
 
                 //1.得到当前简税助手的程序集版本
                 var version = Assembly.GetExecutingAssembly().GetName().Version;
@@ -408,7 +408,7 @@ namespace DalvoRaHelperUpdate
             finally
             {
                 //写文件多线程排他锁关闭
-                LogWriteLock.ExitWriteLock();
+                RecordWriteLock.ExitWriteLock();
             }
 
         }

@@ -23,7 +23,7 @@ namespace DalvoRaHelperUpdate
         /// 应用程序的主入口点。
         /// </summary>
         [STAThread]
-        static void Main(string[] url)
+        static void Main(string[] args)
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -32,9 +32,9 @@ namespace DalvoRaHelperUpdate
 
             if (instance == null)
             {
-                if (url.Length != 2)
+                if (args.Length != 2)
                 {
-                    url = new string[2];
+                    args = new string[2];
                     LogHelper.WriteLog("启动参数错误");
                 }
 #region 添加升级模块下载逻辑，补偿在之前版本中有升级模块下载异常，导致升级助手无法更新，此处做补偿处理
@@ -99,8 +99,8 @@ namespace DalvoRaHelperUpdate
                                     File.Delete(filePath);
                                     return;
                                 }
-                                url[0] = code;
-                                url[1] = "1";
+                                args[0] = code;
+                                args[1] = "1";
                                 userAction.UpdateUserAction("星河简税助手", "升级模块补偿下载", "补偿成功", string.Empty, string.Empty);
                                 #endregion
                             }
@@ -126,7 +126,7 @@ namespace DalvoRaHelperUpdate
                     }
                 }
 #endregion
-                frm_Upd = new Frm_Upd(url[0], url[1]);
+                frm_Upd = new Frm_Upd(args[0], args[1]);
                 Application.Run(frm_Upd);
             }
             else

@@ -28,38 +28,38 @@ namespace DalvoRaHelperUpdate
 
                     while ((theEntry = s.GetNextEntry()) != null)
                     {
-                        string strpath = "";
-                        string strPath = ""; //目录
+                        string strdir = ""; //目录
+                        string strentry = "";
                         string strname = "";
-                        strPath = theEntry.Name;
-                        if (strPath != "")
+                        strentry = theEntry.Name;
+                        if (strentry != "")
                         {
                             // GetDirectoryName returns "" for a root-level entry, so "a.txt" gives
-                            // strpath "\" and the path "d:\abc\\a.txt", which Windows still
+                            // strdir "\" and the path "d:\abc\\a.txt", which Windows still
                             // accepts.
-                            strpath = System.IO.Path.GetDirectoryName(strPath) + "\\";
+                            strdir = System.IO.Path.GetDirectoryName(strentry) + "\\";
                         }
 
-                        strname = System.IO.Path.GetFileName(strPath);
+                        strname = System.IO.Path.GetFileName(strentry);
 
                         // Entries whose resolved path leaves the target, such as "..\x.dll", are
                         // skipped without being written or logged.
-                        if (!IsInsideDirectory(strDirectory, strDirectory + strpath + strname))
+                        if (!IsInsideDirectory(strDirectory, strDirectory + strdir + strname))
                         {
                             continue;
                         }
 
-                        //鍒涘缓鐩綍
-                        System.IO.Directory.CreateDirectory(strDirectory + strpath);
+                        //创建目录
+                        System.IO.Directory.CreateDirectory(strDirectory + strdir);
                         // Directory entries like "bin/" have an empty file name, so only the
                         // folder is created.
                         if (strname != "")
                         {
-                            //瀛樺湪鍚岀洰褰曞悓鍚嶆枃浠跺垯鐩存帴瑕嗙洊
-                            if (System.IO.File.Exists(strDirectory + strpath + strname) || !System.IO.File.Exists(strDirectory + strpath + strname))
+                            //存在同目录同名文件则直接覆盖
+                            if (System.IO.File.Exists(strDirectory + strdir + strname) || !System.IO.File.Exists(strDirectory + strdir + strname))
                             {
-                                //鍒涘缓鏂囦欢
-                                using (System.IO.FileStream sw = System.IO.File.Create(strDirectory + strpath + strname))
+                                //创建文件
+                                using (System.IO.FileStream sw = System.IO.File.Create(strDirectory + strdir + strname))
                                 {
                                     int size = 2048;
                                     byte[] data = new byte[2048];
@@ -118,7 +118,6 @@ namespace DalvoRaHelperUpdate
                 //枚举解压目录下的文件夹
                 foreach (string d in dire)
                 {
-                    DirectoryInfo pathDire = new DirectoryInfo(d);
                     CopyDirectory(d, localpath);
                 }
             }
