@@ -40,7 +40,7 @@ namespace galriRio
             }
         }
 
-        //takepamyer_id:纳税人识别号纳税人识别号 org_name:单位名称
+        //taxpayer_id:纳税人识别号 org_name:单位名称
         public string GetClientCodeCertInfo(int certInfoNo,bool isUkey)
         {
             try
